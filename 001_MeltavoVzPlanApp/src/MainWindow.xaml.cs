@@ -1,0 +1,542 @@
+/*
+ * Implements the main window's handlers for pasting copied post groups, saving and applying
+ * favourite sign combinations, keyboard shortcuts, image export, and aligning posts to the loaded
+ * road network. Pasting re-projects every template post around the click position and rebuilds its
+ * distance lines against the new post ids before saving and selecting the result. Export runs in
+ * two steps: the export button hands settings to the map, and the map's events return the rendered
+ * bytes for the save dialog, with the `_exporting` flag disabling drawing tools in between. Road
+ * alignment depends on `_roads`, which loads in the background. `_alignCycle` remembers the
+ * candidate roads, so repeated clicks on an unchanged post step through them.
+ */
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using Meltavo.VzPlan.App.Controls;
+using Meltavo.VzPlan.App.Dialogs;
+using Meltavo.VzPlan.App.Map;
+using Meltavo.VzPlan.App.Services;
+using Meltavo.VzPlan.Core;
+using Meltavo.VzPlan.Core.Geometry;
+using Meltavo.VzPlan.Core.Licensing;
+using Meltavo.VzPlan.Core.Maps;
+using Meltavo.VzPlan.Core.Plans;
+using Meltavo.VzPlan.Core.Settings;
+
+namespace Meltavo.VzPlan.App;
+
+/// <summary>
+/// Hauptfenster: Karten-Workspace mit Schilderkatalog.
+/// </summary>
+public partial class MainWindow : Window, IMapPackageHost
+{
+    /// <summary>Kopierte Pfosten samt Maßketten relativ zum ersten Pfosten an der Zielposition einfügen.</summary>
+    private void PastePost(GeoPoint position, SnapResult? snap = null)
+    {
+        // The template is read once into a local, so the whole paste works from one consistent
+        // group.
+        var template = _pasteTemplate;
+        if (template?.Posts is not { Count: > 0 })
+            return;
+
+        // Each post is expressed in a local frame around the first template post, then converted
+        // back to geographic coordinates around the target. This keeps distances and bearings
+        // between the posts while the first post lands exactly on the click position.
+        var origin = template.Posts[0].Position;
+        var from = new LocalProjection(origin.Lat, origin.Lon);
+        var to = new LocalProjection(position.Lat, position.Lon);
+        var moved = template.Posts
+            .Select(p => (Post: p, Target: to.ToGeo(from.ToLocal(p.Position))))
+            .ToList();
+        // The paste is all-or-nothing: if any moved post would leave the planning area, nothing is
+        // added.
+        if (moved.Any(x => !IsInPlanningArea(x.Target)))
+            return;
+
+        EnsurePlan();
+        // Maps template post ids to copy ids, so the distance annotations below can be re-pointed
+        // to the new posts.
+        var ids = new Dictionary<Guid, Guid>();
+        foreach (var (source, target) in moved)
+        {
+            var copy = source.Clone();
+            ids[source.Id] = copy.Id;
+            copy.Position = target;
+            // The copy has been moved away from the road its source was aligned to, so that road
+            // link and the pending first-sign alignment are dropped.
+            copy.AlignedWayId = null;
+            copy.AlignOnFirstSign = false;
+            // Snapping only applies to a single pasted post. A multi-post group keeps its copied
+            // relative layout unchanged.
+            if (snap is not null && template.Posts.Count == 1)
+            {
+                // Uses the post's own side offset if it has one, otherwise the default from
+                // settings.
+                ApplySnap(copy, snap, copy.SideOffsetM ?? _settings.DefaultSideOffsetM);
+                AutoCallout(copy);
+            }
+            _plan!.Posts.Add(copy);
+        }
+
+        // A distance is copied only when both of its end posts were in the template; a distance
+        // that references any other post is skipped.
+        foreach (var distance in template.Distances)
+        {
+            if (ids.TryGetValue(distance.FromPostId, out var fromId) && ids.TryGetValue(distance.ToPostId, out var toId))
+            {
+                _plan!.Distances.Add(new DistanceAnnotation
+                {
+                    FromPostId = fromId,
+                    ToPostId = toId,
+                    Label = distance.Label,
+                    AlongRoad = distance.AlongRoad,
+                    LabelOffsetX = distance.LabelOffsetX,
+                    LabelOffsetY = distance.LabelOffsetY,
+                    SideOffsetPx = distance.SideOffsetPx,
+                    Via = distance.Via.ToList(),
+                });
+            }
+        }
+
+        // The region key is set only when the plan has none yet, taken from the paste position.
+        if (string.IsNullOrEmpty(_plan!.RegionKey))
+            _plan.RegionKey = RegionKeyAt(position);
+        SavePlan();
+        // After the paste, the selection is replaced by the newly created posts.
+        _selection.Clear();
+        _selection.AddRange(ids.Values);
+        ApplySelection();
+    }
+
+    /// <summary>Beschilderung des ausgewählten Pfostens als benannte Favoriten-Kombination speichern.</summary>
+    private void SaveSelectedPostAsFavorite()
+    {
+        var post = SelectedPost;
+        // A post with only back signs is accepted, but the suggested name below is built from the
+        // front signs only, so it can be empty.
+        if (post is null || post.Signs.Count + post.BackSigns.Count == 0)
+        {
+            SetHint("Der Pfosten hat noch keine Schilder.");
+            return;
+        }
+
+        // Each front sign contributes one label: its reference if it cannot be resolved,
+        // "Kommentar" for comments, the title for custom signs, otherwise its code. Two signs give
+        // a suggestion such as "A + B".
+        string suggestion = string.Join(" + ", post.Signs.Select(s =>
+            _signs.Resolve(s) is not { } info ? s.SignRef
+            : s.IsComment ? "Kommentar"
+            : info.IsCustom ? info.Title : info.Code));
+        string? name = TextInputDialog.Ask(this, "Als Favorit speichern", "Name der Schilderkombination:", suggestion, null);
+        // Null means the dialog was cancelled; nothing is stored.
+        if (name is null) return;
+
+        var copy = post.Clone();
+        // The favourite takes its sign lists from the clone rather than from the selected post
+        // itself. Settings are saved before the catalog refreshes its favourites.
+        _settings.FavoriteCombinations.Add(new FavoriteCombination { Name = name, Signs = copy.Signs, BackSigns = copy.BackSigns });
+        _settingsStore.Save(_settings);
+        Catalog.RefreshFavorites();
+        SetHint($"„{name}“ unter Favoriten gespeichert – Doppelklick oder Ziehen auf einen Pfosten fügt sie ein.");
+    }
+
+    /// <summary>
+    /// A temporary post is built from the combination and then cloned, so the sign lists are taken
+    /// from the clone.
+    /// </summary>
+    private static SignPost PostFrom(FavoriteCombination combination) =>
+        new SignPost { Signs = combination.Signs, BackSigns = combination.BackSigns }.Clone();
+
+    /// <summary>Kombination an den ausgewählten Pfosten anfügen oder als neuen Pfosten platzieren.</summary>
+    private void ActivateCombination(FavoriteCombination combination)
+    {
+        // With a post selected, the combination is appended to that post; otherwise it is placed
+        // as a new single-post group.
+        if (SelectedPost is not null)
+        {
+            PostEditor.AddCombination(combination, null);
+            return;
+        }
+        StartPlacingCopy(PostGroup.Of(PostFrom(combination)), $"„{combination.Name}“");
+    }
+
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Tastatur der Eingabefelder nicht stören.
+        if (Keyboard.FocusedElement is System.Windows.Controls.TextBox)
+            return;
+
+        // Escape during export cancels the export first and takes precedence over leaving the
+        // other modes.
+        if (e.Key is Key.Escape && _exporting)
+        {
+            _map.CancelExport();
+            e.Handled = true;
+            return;
+        }
+        if (e.Key is Key.Escape && (PlaceButton.IsChecked == true || _pick is not null
+                || BarrierButton.IsChecked == true || ArrowButton.IsChecked == true))
+        {
+            EscapeModes();
+            e.Handled = true;
+            return;
+        }
+        // Without Ctrl, keys pass through unhandled.
+        if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
+            return;
+
+        // The Shift-guarded arm must come before plain Z, so that Ctrl+Shift+Z maps to redo like
+        // Ctrl+Y.
+        var key = e.Key switch
+        {
+            Key.Z when (Keyboard.Modifiers & ModifierKeys.Shift) != 0 => "y",
+            Key.Z => "z",
+            Key.Y => "y",
+            Key.C => "c",
+            Key.V => "v",
+            _ => (string?)null,
+        };
+        // Unmapped Ctrl combinations are left unhandled for other controls.
+        if (key is null) return;
+
+        HandleShortcut(key);
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Strg+Z/Y – Rückgängig/Wiederholen, Strg+C/V – Pfosten kopieren/einfügen.
+    /// </summary>
+    private void HandleShortcut(string key)
+    {
+        switch (key)
+        {
+            case "z": Undo(); break;
+            case "y": Redo(); break;
+            case "c": CopySelectedPost(); break;
+            case "v": PasteFromClipboard(); break;
+        }
+    }
+
+    private void WireExportEvents()
+    {
+        // Map events are queued onto the window's dispatcher, so saving and UI updates run on the
+        // UI thread.
+        _map.ExportImageReady += (content, width, height, ratio, format, legend) =>
+            Dispatcher.BeginInvoke(() => SaveExport(content, width, height, ratio, format, legend));
+        _map.ExportClosed += () => Dispatcher.BeginInvoke(() => SetExporting(false));
+    }
+
+    private void ExportButton_Click(object sender, RoutedEventArgs e)
+    {
+        // Export does not start without a plan or without posts.
+        if (_plan is null || _plan.Posts.Count == 0)
+            return;
+
+        SetPlacing(false);
+        CancelPick();
+        SetExporting(true);
+        // The legend data is passed as an anonymous object, with the date formatted as
+        // day.month.year.
+        _map.StartExport(_settings.ExportPixelRatio, _licenseState.ExportNote, _settings.ExportFormat, _settings.ExportLegend,
+            new
+            {
+                planName = _plan.Name,
+                date = DateTime.Today.ToString("dd.MM.yyyy"),
+                creator = _settings.LegendCreator,
+                organisation = _settings.LegendOrganisation,
+                logo = LogoDataUrl(),
+            });
+    }
+
+    /// <summary>Logo der Legende als Data-URL; null = keines hinterlegt.</summary>
+    private string? LogoDataUrl()
+    {
+        var file = _settings.LegendLogoFile;
+        if (file is null || !File.Exists(file))
+            return null;
+
+        // Only .jpg and .jpeg are labelled JPEG; every other extension is labelled PNG.
+        string mime = Path.GetExtension(file).ToLowerInvariant() is ".jpg" or ".jpeg" ? "image/jpeg" : "image/png";
+        return $"data:{mime};base64,{Convert.ToBase64String(File.ReadAllBytes(file))}";
+    }
+
+    private void SetExporting(bool on)
+    {
+        if (on)
+        {
+            // Entering export ends barrier and arrow drawing and clears their selection before the
+            // tools are disabled below.
+            if (BarrierButton.IsChecked == true) SetDrawingBarrier(false);
+            if (ArrowButton.IsChecked == true) SetDrawingArrow(false);
+            if (_selectedBarrierId is not null || _selectedArrowId is not null) SelectBarrier(null);
+        }
+
+        _exporting = on;
+        // Placing, measuring and drawing stay disabled for exactly as long as the export runs.
+        PlaceButton.IsEnabled = MeasureButton.IsEnabled = BarrierButton.IsEnabled = ArrowButton.IsEnabled = !on;
+        UpdateExportButton();
+        UpdateAlignmentUi();
+        SetHint(on ? "Export: Format und Legende wählen, Rahmen anpassen, dann „Exportieren …“ (Esc bricht ab)" : null);
+    }
+
+    /// <summary>
+    /// If `_plan` is null, the lifted sum is null and the comparison is false, so the button is
+    /// disabled; otherwise any post, barrier or arrow enables it.
+    /// </summary>
+    private void UpdateExportButton() =>
+        ExportButton.IsEnabled = !_exporting
+            && _plan?.Posts.Count + _plan?.Barriers.Count + _plan?.Arrows.Count > 0;
+
+    private void SaveExport(byte[] content, int width, int height, double ratio, string format, bool legend)
+    {
+        // The chosen ratio, format and legend flag are kept in settings even if the save dialog is
+        // cancelled.
+        SetExporting(false);
+        _settings.ExportPixelRatio = ratio;
+        _settings.ExportFormat = format;
+        _settings.ExportLegend = legend;
+
+        // Any format other than "svg" or "jpg" falls back to PNG.
+        var (label, filter, extension) = format switch
+        {
+            "svg" => ("SVG", "SVG-Vektorgrafik (*.svg)|*.svg", ".svg"),
+            "jpg" => ("JPEG", "JPEG-Bild (*.jpg)|*.jpg;*.jpeg", ".jpg"),
+            _ => ("PNG", "PNG-Bild (*.png)|*.png", ".png"),
+        };
+        var lastDirectory = _settings.LastExportDirectory;
+        // Uses the last export folder if it still exists, otherwise the user's Pictures folder.
+        var directory = lastDirectory is not null && Directory.Exists(lastDirectory)
+            ? lastDirectory
+            : Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+
+        var dialog = new SaveFileDialog
+        {
+            Title = $"Verkehrszeichenplan als {label} speichern",
+            Filter = filter,
+            DefaultExt = extension,
+            InitialDirectory = directory,
+            FileName = SafeFileName(_plan?.Name ?? "Verkehrszeichenplan") + extension,
+            AddExtension = true,
+            OverwritePrompt = true,
+        };
+        // Cancelling the dialog discards the rendered bytes.
+        if (dialog.ShowDialog(this) != true)
+        {
+            SetHint("Export abgebrochen.");
+            return;
+        }
+
+        try
+        {
+            File.WriteAllBytes(dialog.FileName, content);
+            // The folder is remembered only after a successful write.
+            _settings.LastExportDirectory = Path.GetDirectoryName(dialog.FileName);
+            SetHint($"Exportiert: {Path.GetFileName(dialog.FileName)} ({width} × {height} px)");
+            // Size is logged in whole kilobytes by integer division; for example, 1500 bytes gives
+            // 1 KB.
+            AppLog.Info($"{format.ToUpperInvariant()} exportiert: {dialog.FileName} ({width}×{height}, {content.Length / 1024} KB)");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Only I/O and access errors are shown as a message; other exceptions propagate.
+            MessageBox.Show(this, "Die Datei konnte nicht gespeichert werden:\n" + ex.Message, "Export",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Replaces every character not allowed in file names with '_'. For example, "Abschnitt 3/4"
+    /// becomes "Abschnitt 3_4"; a result that is empty after trimming falls back to the default
+    /// name.
+    /// </summary>
+    private static string SafeFileName(string name)
+    {
+        var invalid = Path.GetInvalidFileNameChars();
+        var safe = new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim();
+        return safe.Length != 0 ? safe : "Verkehrszeichenplan";
+    }
+
+    /// <summary>
+    /// A non-empty id refers to a post and ignores the point, returning null if the post is
+    /// missing; an empty id uses the free point, or null if there is none.
+    /// </summary>
+    private MeasureEnd? MeasureEndOf(Guid postId, GeoPoint? point) =>
+        postId != Guid.Empty
+            ? FindPost(postId) is { } p ? new MeasureEnd(p.Id, p.Position, p.AlignedWayId) : null
+            : point is { } pos ? new MeasureEnd(null, pos, null) : null;
+
+    /// <summary>Aktuell ausgewählter Pfosten; null = keiner.</summary>
+    private SignPost? SelectedPost => _plan?.Posts.FirstOrDefault(p => p.Id == _selectedPostId);
+
+    /// <summary>Meter-Zahl mit ein bis zwei Nachkommastellen.</summary>
+    private static string FormatMeters(double value) =>
+        value.ToString("0.0#", CultureInfo.CurrentCulture);
+
+    /// <summary>Lädt die Straßennetze der übergebenen Karten (ohne UI-Blockade).</summary>
+    private async void LoadRoadNetwork(IReadOnlyList<MapPackage> packages)
+    {
+        // The old network and alignment cycle are cleared first, so alignment is unavailable while
+        // loading or when no road file exists.
+        _roads = null;
+        _alignCycle = null;
+        UpdateAlignmentUi();
+        var files = packages.Select(p => p.RoadsFile).Where(File.Exists).ToList();
+        if (files.Count == 0) return;
+        try
+        {
+            // Loading runs on a worker thread; the await resumes on the UI thread to refresh the
+            // alignment UI.
+            _roads = await Task.Run(() => RoadNetwork.Load(files));
+            UpdateAlignmentUi();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error($"Straßennetz nicht ladbar ({string.Join(", ", files)}): {ex}");
+            SetHint("Straßennetz konnte nicht geladen werden – Ausrichten nicht möglich.");
+        }
+    }
+
+    private void UpdateAlignmentUi()
+    {
+        // An aligned post whose road is not in the network shows "Straße"; an unaligned post shows
+        // no label.
+        var label = SelectedPost?.AlignedWayId is { } id
+            ? _roads?.FindRoad(id)?.DisplayName ?? "Straße"
+            : null;
+        // Alignment is offered only while a network is loaded and no export is running.
+        PostEditor.SetAlignment(label, _roads is not null && !_exporting);
+    }
+
+    /// <summary>„Ausrichten“: Pfosten an der nächstgelegenen Straße ausrichten (mit Hinweis).</summary>
+    private void AlignSelectedPost()
+    {
+        if (_roads is null || SelectedPost is not { } post)
+            return;
+
+        // Wiederholtes Anklicken führt bei derselben Position durch alle erreichbaren Straßen.
+        var previous = _alignCycle;
+        // The cycle continues only if the same post still has the position, rotation and callout
+        // offsets recorded after the last click; any change starts a fresh search. For example,
+        // with 3 roads and index 2, the next click wraps to index 0.
+        var cycle = previous is not null && previous.PostId == post.Id && previous.Origin == post.Position
+                    && previous.Rotation == post.RotationDeg && previous.OffsetX == post.CalloutOffsetX
+                    && previous.OffsetY == post.CalloutOffsetY
+            ? previous with { Index = (previous.Index + 1) % previous.Hits.Count }
+            : new AlignCycle(post.Id, post.Position, AlignCandidates(post),
+                 0, 0, 0, 0);
+
+        if (cycle.Hits.Count == 0)
+        {
+            // The search radius is shown rounded to whole metres.
+            MessageBox.Show(this, $"Im Umkreis von {AlignSearchRadiusM:0} m wurde keine Straße gefunden.",
+                "An Straße ausrichten", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        var hit = cycle.Hits[cycle.Index];
+        ModifyPost(post.Id, p =>
+        {
+            // Alignment here uses side offset 0 and keeps the current position; only rotation,
+            // road link and callout change.
+            var placement = PostPlacement.AlignToRoad(p.Position, p.RotationDeg, hit, 0, _roads.Projection);
+            p.RotationDeg = placement.RotationDeg;
+            p.AlignedWayId = hit.Road.WayId;
+            p.AlignOnFirstSign = false;
+            CalloutBesideRoad(p, hit);
+        });
+        // Stores the rotation and callout offsets as read after the change, so the next click can
+        // tell whether the post was touched in between.
+        _alignCycle = cycle with { Rotation = post.RotationDeg, OffsetX = post.CalloutOffsetX, OffsetY = post.CalloutOffsetY };
+
+        SetHint(cycle.Hits.Count > 1
+            ? $"Ausgerichtet an {hit.Road.DisplayName} ({cycle.Index + 1}/{cycle.Hits.Count}) – erneut klicken für die nächste Straße"
+            : $"Ausgerichtet an {hit.Road.DisplayName}");
+    }
+
+    /// <summary>Straßen für den Ausrichtungs-Zyklus: nur fahrbare, falls vorhanden, sonst alle.</summary>
+    private IReadOnlyList<RoadHit> AlignCandidates(SignPost post)
+    {
+        var hits = _roads!.FindNearbyRoads(post.Position, AlignSearchRadiusM);
+        var driveable = hits.Where(h => h.Road.IsDriveable).ToList();
+        // Driveable roads are preferred; if none is nearby, every road found is offered.
+        return driveable.Count > 0 ? driveable : hits;
+    }
+
+    /// <summary>
+    /// Pfosten an seiner ausgerichteten Straße mit dem Seitenabstand neu platzieren;
+    /// false, wenn keine Straße dafür gefunden wird.
+    /// </summary>
+    private bool ReapplyOffset(SignPost post, double offset)
+    {
+        // Returns false when no network is loaded, when the post is not aligned, or when
+        // NearestOnRoad with limit 100 finds no point on the post's own way.
+        if (_roads is null || post.AlignedWayId is not { } wayId
+            || _roads.NearestOnRoad(post.Position, wayId, 100) is not { } hit)
+            return false;
+
+        var placement = PostPlacement.AlignToRoad(post.Position, post.RotationDeg, hit, offset,
+            _roads.Projection);
+        post.Position = placement.Position;
+        post.RotationDeg = placement.RotationDeg;
+        post.SideOffsetM = offset;
+        return true;
+    }
+
+    private void ApplyDefaultOffset(double value)
+    {
+        // Changes below 0.001 m count as no change.
+        if (Math.Abs(value - _settings.DefaultSideOffsetM) < 0.001)
+            return;
+
+        // The new default is stored before asking, so it applies to future alignments even if the
+        // user answers No.
+        _settings.DefaultSideOffsetM = value;
+        var aligned = _plan?.Posts.Where(p => p.AlignedWayId is not null).ToList() ?? [];
+        // With no aligned posts or no road network, there is nothing to reposition.
+        if (aligned.Count == 0 || _roads is null)
+            return;
+
+        var message = aligned.Count == 1
+            ? $"Soll der ausgerichtete Pfosten im aktuellen Plan auf {FormatMeters(value)} m Seitenabstand gesetzt werden?"
+            : $"Sollen alle {aligned.Count} ausgerichteten Pfosten im aktuellen Plan auf {FormatMeters(value)} m Seitenabstand gesetzt werden?";
+        if (MessageBox.Show(this, message + "\n\nBei „Nein“ gilt der neue Wert nur für Pfosten, die künftig ausgerichtet werden. Andere Pläne bleiben unverändert.",
+                "Seitenabstand geändert", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
+            return;
+
+        // Alle an der jeweiligen Straße ausrichten (nicht nur den gerade bearbeiteten Pfosten).
+        var applied = aligned.Count(p => ReapplyOffset(p, value));
+        // The count includes only posts whose road was found. For example, if 5 posts are aligned
+        // and one road lookup fails, the hint reports 4.
+        SavePlan();
+        PostEditor.Refresh();
+        UpdateAlignmentUi();
+        RefreshMap();
+        SetHint($"Seitenabstand bei {applied} Pfosten angepasst.");
+    }
+
+    /// <summary>
+    /// Pfosten-Klick aus der Karte: als Messpunkt an der Pfostenposition übernehmen.
+    /// </summary>
+    private void OnPostPicked(Guid target) => Dispatcher.BeginInvoke(() =>
+    {
+        // A picked id that matches no post is ignored.
+        if (MeasureEndOf(target, null) is { } end)
+            HandlePick(end);
+    });
+
+    /// <summary>Freie Kartenposition: Messpunkt beim Messen, sonst Auswahl abbrechen.</summary>
+    private void OnPointPicked(double lat, double lon) => Dispatcher.BeginInvoke(() =>
+    {
+        // While measuring, a free map point becomes a measure end without a post; for any other
+        // pick purpose, the click cancels the pick.
+        if (_pick is PickPurpose.MeasureFrom or PickPurpose.MeasureTo)
+            HandlePick(new MeasureEnd(null, new GeoPoint(lat, lon), null));
+        else
+            CancelPick();
+    });
+}

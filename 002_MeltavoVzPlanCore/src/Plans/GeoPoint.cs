@@ -1,0 +1,4 @@
+namespace Meltavo.VzPlan.Core.Plans;
+
+/// <summary>A position on the map.</summary>
+public readonly record struct GeoPoint(double Lat, double Lon);
