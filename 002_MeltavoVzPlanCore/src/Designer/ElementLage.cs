@@ -13,7 +13,17 @@ public enum ElementLage
     UntereHaelfte,
     ObereHaelfte,
     Mittellinie,
+    Frei = Box,
+    Komplett = GanzesSchild,
 }
 
 /// <summary>Art des Elements.</summary>
-public enum ElementArt { Text, Piktogramm, Zeichen, Pfeil, Balken, Streifen }
+public enum ElementArt
+{
+    Text, Piktogramm, Zeichen, Pfeil, Balken, Streifen,
+    /// <summary>Ein ganzes Zeichen aus dem Katalog.</summary>
+    Katalog = Zeichen,
+    /// <summary>Ein Sinnbild (Piktogramm).</summary>
+    Sinnbild = Piktogramm,
+    Symbol = Piktogramm,
+}

@@ -185,7 +185,9 @@ public sealed class SvgErzeuger
     {
         // The tip length comes from EntwurfGeometrie for the current area height.
         var spitze = EntwurfGeometrie.Spitze(e, f.Hoehe);
-        var rechts = e.Form == EntwurfForm.PfeilRechts;
+        var rechts = e.Form is EntwurfForm.PfeilRechts or EntwurfForm.AusfahrtAutobahn;
+        // A white or yellow border shows as a band of that colour.
+        var hell = e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff";
         // The shorter side scales the border line width in the same way as on rectangles.
         var kante = Math.Min(f.Breite, f.Hoehe);
 
@@ -216,9 +218,10 @@ public sealed class SvgErzeuger
                     Math.Max(2.0, kante * 0.03)));
                 return;
             case EntwurfRand.Weiss:
-                // The whole arrow in white, then the background inset by inset + 3. Its 6-wide
-                // stroke pushes back out to the inset line, leaving a white band.
-                root.Add(Polygon(radius, "#ffffff", "#ffffff", 2.0 * radius));
+            case EntwurfRand.Gelb:
+                // The whole arrow in the border colour, then the background inset by inset + 3. Its
+                // 6-wide stroke pushes back out to the inset line, leaving a band.
+                root.Add(Polygon(radius, hell, hell, 2.0 * radius));
                 root.Add(Polygon(inset + 3.0, grund, grund, 6.0));
                 return;
             default:
@@ -249,9 +252,10 @@ public sealed class SvgErzeuger
                 root.Add(Kreis(r - 0.02 * durchmesser, StreifenFarbe));
                 root.Add(Kreis(r - 0.145 * durchmesser, grund));
                 return;
-            // White ring of 3.5% of the diameter, e.g. 21 units at diameter 600.
+            // White or yellow ring of 3.5% of the diameter, e.g. 21 units at diameter 600.
             case EntwurfRand.Weiss:
-                root.Add(Kreis(r, "#ffffff"));
+            case EntwurfRand.Gelb:
+                root.Add(Kreis(r, e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff"));
                 root.Add(Kreis(r - 0.035 * durchmesser, grund));
                 return;
             // Example with diameter 600: white r 300, black r 292.8, background r 276, so a thin
@@ -290,8 +294,8 @@ public sealed class SvgErzeuger
             Rundgrund(root, e, f, grund);
             return;
         }
-        // Every shape other than round and rectangle is drawn as an arrow.
-        if (e.Form != EntwurfForm.Rechteck)
+        // Every shape other than round, rectangle and square is drawn as an arrow.
+        if (e.Form is not (EntwurfForm.Rechteck or EntwurfForm.Quadrat))
         {
             Pfeilgrund(root, e, f, radius, inset, grund);
             return;
@@ -312,7 +316,8 @@ public sealed class SvgErzeuger
                 root.Add(linie);
                 return;
             case EntwurfRand.Weiss:
-                root.Add(Rechteck(f.X, f.Y, f.Breite, f.Hoehe, radius, "#ffffff"));
+            case EntwurfRand.Gelb:
+                root.Add(Rechteck(f.X, f.Y, f.Breite, f.Hoehe, radius, e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff"));
                 // The background sits inset on the white rectangle; its corner is 21 - 6.3 = 14.7
                 // in the example.
                 root.Add(Rechteck(f.X + inset, f.Y + inset, f.Breite - 2.0 * inset, f.Hoehe - 2.0 * inset,
@@ -402,7 +407,7 @@ public sealed class SvgErzeuger
     {
         // Applies only to rectangular signs with a border and an element flagged for it; otherwise
         // the box is returned unchanged with zero radii.
-        if (!el.BisZumRahmen || entwurf.Form != EntwurfForm.Rechteck || entwurf.Rand == EntwurfRand.Keiner)
+        if (!el.BisZumRahmen || entwurf.Form is not (EntwurfForm.Rechteck or EntwurfForm.Quadrat) || entwurf.Rand == EntwurfRand.Keiner)
             return (box, 0.0, 0.0, 0.0, 0.0);
 
         var (innen, radius) = EntwurfGeometrie.RahmenInnen(entwurf, f);
