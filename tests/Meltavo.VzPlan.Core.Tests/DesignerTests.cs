@@ -84,3 +84,26 @@ public class DesignerTests
     [Fact]
     public void BrokenJsonGivesNoDraft() => Assert.Null(SchildEntwurf.AusJson("{nicht json"));
 }
+
+public class PiktogrammTests
+{
+    [Fact]
+    public void ImportedPictogramIsFoundAndSearchable_NonSvgIsRefused()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var katalog = new PiktogrammKatalog(Path.Combine(root, "mit"), Path.Combine(root, "eigene"));
+        var quelle = Path.Combine(root, "Bagger.svg");
+        File.WriteAllText(quelle, "<svg viewBox=\"0 0 10 10\"/>");
+
+        var erstes = katalog.Importiere(quelle)!;
+        var zweites = katalog.Importiere(quelle)!;
+
+        Assert.Equal("Bagger", erstes.Name);
+        Assert.Equal("Bagger_2", zweites.Name);
+        Assert.Equal(erstes, katalog.Finde(erstes.Id));
+        Assert.True(File.Exists(katalog.Pfad(erstes)));
+        Assert.Equal(2, katalog.Suche("bagg").Count);
+        File.WriteAllText(quelle, "kein Bild");
+        Assert.Null(katalog.Importiere(quelle));
+    }
+}
