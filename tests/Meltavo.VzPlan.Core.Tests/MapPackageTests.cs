@@ -14,7 +14,7 @@ public class MapPackageTests
         {
             using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
                 w.Write("""{"regionKey":"08335","regionName":"Landkreis Konstanz","osmDataDate":"2026-11-01","version":"2026.11","bounds":{"minLon":8.7,"minLat":47.6,"maxLon":9.3,"maxLat":47.9}}""");
-            using (var w = new StreamWriter(zip.CreateEntry("roads.json").Open())) w.Write("[]");
+            using (var w = new StreamWriter(zip.CreateEntry("roads.db").Open())) w.Write("[]");
         }
         var maps = Path.Combine(root, "karten");
 

@@ -1,6 +1,6 @@
 /*
  * Installed map packages. A package file (.vzmap) is a zip holding manifest.json (MapManifest),
- * roads.json (the file RoadNetwork.Load reads) and tiles/{z}/{x}/{y}.png. Installing unpacks it into
+ * roads.db (the file RoadNetwork.Load reads) and tiles/{z}/{x}/{y}.png. Installing unpacks it into
  * a folder of the maps directory named after its region key; removing deletes that folder.
  */
 using System.IO.Compression;
@@ -14,7 +14,7 @@ public sealed record MapInstallResult(bool Success, string Message, MapManifest?
 /// <summary>Ein installiertes Kartenpaket.</summary>
 public sealed record MapPackage(string Directory, MapManifest Manifest)
 {
-    public string RoadsFile => Path.Combine(Directory, "roads.json");
+    public string RoadsFile => Path.Combine(Directory, "roads.db");
     public string TilesDirectory => Path.Combine(Directory, "tiles");
 
     /// <summary>Alle Pakete im Kartenordner, deren Manifest lesbar ist.</summary>
