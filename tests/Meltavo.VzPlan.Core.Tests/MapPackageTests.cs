@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Meltavo.VzPlan.Core.Geometry;
 using Meltavo.VzPlan.Core.Maps;
 
 namespace Meltavo.VzPlan.Core.Tests;
@@ -31,5 +32,18 @@ public class MapPackageTests
         File.WriteAllText(Path.Combine(root, "x.vzmap"), "kein zip");
         Assert.Null(MapPackageFile.ReadManifest(Path.Combine(root, "x.vzmap")));
         Assert.False(MapPackage.Install(Path.Combine(root, "x.vzmap"), maps).Success);
+    }
+
+    [Fact]
+    public void SamplePackageInstallsWithRoadsAndTile()
+    {
+        var sample = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/beispiel-konstanz.vzmap");
+        var maps = Path.Combine(Directory.CreateTempSubdirectory().FullName, "karten");
+
+        Assert.True(MapPackage.Install(sample, maps).Success);
+
+        var paket = Assert.Single(MapPackage.FindInstalled(maps));
+        Assert.Equal(2, RoadNetwork.Load(paket.RoadsFile).RoadCount);
+        Assert.True(File.Exists(Path.Combine(paket.TilesDirectory, "14", "8609", "5718.png")));
     }
 }
