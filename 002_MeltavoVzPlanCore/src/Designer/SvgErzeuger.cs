@@ -186,8 +186,7 @@ public sealed class SvgErzeuger
         // The tip length comes from EntwurfGeometrie for the current area height.
         var spitze = EntwurfGeometrie.Spitze(e, f.Hoehe);
         var rechts = e.Form is EntwurfForm.PfeilRechts or EntwurfForm.AusfahrtAutobahn;
-        // A white or yellow border shows as a band of that colour.
-        var hell = e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff";
+        var hell = HellerRand(e);
         // The shorter side scales the border line width in the same way as on rectangles.
         var kante = Math.Min(f.Breite, f.Hoehe);
 
@@ -231,6 +230,9 @@ public sealed class SvgErzeuger
         }
     }
 
+    /// <summary>Colour of the band that a white or yellow border draws.</summary>
+    private static string HellerRand(SchildEntwurf e) => e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff";
+
     private static void Rundgrund(XElement root, SchildEntwurf e, Rechteck f, string grund)
     {
         XElement Kreis(double radius, string fuellung) =>
@@ -255,7 +257,7 @@ public sealed class SvgErzeuger
             // White or yellow ring of 3.5% of the diameter, e.g. 21 units at diameter 600.
             case EntwurfRand.Weiss:
             case EntwurfRand.Gelb:
-                root.Add(Kreis(r, e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff"));
+                root.Add(Kreis(r, HellerRand(e)));
                 root.Add(Kreis(r - 0.035 * durchmesser, grund));
                 return;
             // Example with diameter 600: white r 300, black r 292.8, background r 276, so a thin
@@ -317,7 +319,7 @@ public sealed class SvgErzeuger
                 return;
             case EntwurfRand.Weiss:
             case EntwurfRand.Gelb:
-                root.Add(Rechteck(f.X, f.Y, f.Breite, f.Hoehe, radius, e.Rand == EntwurfRand.Gelb ? SchildEntwurf.GelbFarbe : "#ffffff"));
+                root.Add(Rechteck(f.X, f.Y, f.Breite, f.Hoehe, radius, HellerRand(e)));
                 // The background sits inset on the white rectangle; its corner is 21 - 6.3 = 14.7
                 // in the example.
                 root.Add(Rechteck(f.X + inset, f.Y + inset, f.Breite - 2.0 * inset, f.Hoehe - 2.0 * inset,
