@@ -17,10 +17,8 @@ using Meltavo.VzPlan.App.Dialogs;
 using Meltavo.VzPlan.App.Map;
 using Meltavo.VzPlan.Core.Geometry;
 using Meltavo.VzPlan.Core.Plans;
-using Meltavo.VzPlan.Core.Roads;
 using Meltavo.VzPlan.Core.Settings;
-using Meltavo.VzPlan.Core.StreetView;
-using Meltavo.VzPlan.Core.Vzkat;
+using Meltavo.VzPlan.Core.Catalog;
 using Microsoft.Win32;
 
 namespace Meltavo.VzPlan.App;
@@ -233,7 +231,7 @@ public partial class MainWindow : Window, IMapPackageHost
         // without roads or a route. The beeline still joins the ends directly and ignores the via
         // points.
         var route = _roads?.RoadRoute(from.Position, distance.Via, to.Position, from.WayId, to.WayId);
-        return (route?.Length, projection.Distance(from.Position, to.Position));
+        return (route?.DistanceM, projection.Distance(from.Position, to.Position));
     }
 
     /// <summary>Ändert den Verlauf eines Eintrags; führt über die neuen Punkte kein Straßenweg,

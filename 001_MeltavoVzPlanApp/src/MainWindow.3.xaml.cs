@@ -21,7 +21,6 @@ using Meltavo.VzPlan.Core.Geometry;
 using Meltavo.VzPlan.Core.Licensing;
 using Meltavo.VzPlan.Core.Maps;
 using Meltavo.VzPlan.Core.Plans;
-using Meltavo.VzPlan.Core.Routing;
 using Meltavo.VzPlan.Core.Settings;
 using Meltavo.VzPlan.App.Map;
 using Meltavo.VzPlan.App.Services;
@@ -61,7 +60,7 @@ public partial class MainWindow : Window, IMapPackageHost
     private readonly TaskCompletionSource _ready = new();
 
     public MainWindow(UserSettings settings, SettingsStore settingsStore, PlanRepository repository,
-        SignLibrary signs, LicenseManager licenses, LicenseState licenseState)
+        SignLibrary signs, Meltavo.VzPlan.Core.Licensing.LicenseManager licenses, LicenseState licenseState)
     {
         _licenses = licenses;
         _licenseState = licenseState;

@@ -63,9 +63,9 @@ public partial class MainWindow : Window, Dialogs.IMapPackageHost
 
     private const double AlignSearchRadiusM = 50d;
     private RoadNetwork? _roads;
-    private AlignCycle _alignCycle;
+    private AlignCycle? _alignCycle;
     private PickPurpose? _pick;
-    private MeasureEnd _pickFirst;
+    private MeasureEnd? _pickFirst;
     private const double SnapRadiusPx = 20d;
     private const double CalloutMarginPx = 6d;
     private const double CalloutStepPx = 4d;
