@@ -498,4 +498,26 @@ public partial class MainWindow : Window, IMapPackageHost
             post.AlignOnFirstSign = true;
         }
     }
+
+    // --- Kartenpakete (IMapPackageHost) ----------------------------------------------
+
+    Meltavo.VzPlan.Core.Licensing.LicenseState IMapPackageHost.LicenseState => _licenseState;
+
+    string IMapPackageHost.MapsDirectory => Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory;
+
+    /// <summary>Spielt die Pakete ein; danach werden Straßennetz und Planungsgebiet neu geladen.</summary>
+    public IReadOnlyList<Meltavo.VzPlan.Core.Maps.MapInstallResult> InstallMapPackages(IReadOnlyList<string> files)
+    {
+        var results = files.Select(f => Meltavo.VzPlan.Core.Maps.MapPackage.Install(f, Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory)).ToList();
+        ShowMaps();
+        return results;
+    }
+
+    void IMapPackageHost.RemoveMapPackage(string regionKey)
+    {
+        Meltavo.VzPlan.Core.Maps.MapPackage.Remove(Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory, regionKey);
+        ShowMaps();
+    }
+
+    private void OpenMapPackages(Window owner) => MapPackagesDialog.Open(owner, this);
 }

@@ -534,7 +534,7 @@ public partial class MainWindow : Window, IMapPackageHost
     {
         // While measuring, a free map point becomes a measure end without a post; for any other
         // pick purpose, the click cancels the pick.
-        if (_pick is PickPurpose.MeasureFrom or PickPurpose.MeasureTo)
+        if (_pick is PickPurpose.MeasureFirst or PickPurpose.MeasureSecond)
             HandlePick(new MeasureEnd(null, new GeoPoint(lat, lon), null));
         else
             CancelPick();

@@ -289,7 +289,7 @@ public sealed class SignLibrary
         // Any reference that parses as custom counts as a supplement, even when no such sign is
         // loaded; designs need a loaded entry with Zusatz set.
         if (CustomSign.ParseRef(signRef) is not null
-            || Catalog.Find(signRef)?.Category == SignCategory.Supplement)
+            || Catalog.Find(signRef)?.Category == SignCategory.Zusatzzeichen)
             return true;
         var design = ParseDesignRef(signRef);
         return design is not null && _designs.TryGetValue(design, out var eintrag) && eintrag.Zusatz;

@@ -4,4 +4,4 @@ namespace Meltavo.VzPlan.App.Services;
 /// eigenem Seitenverhältnis und Breitenfaktor.</summary>
 public sealed record SpecialGraphic(string SignRef, string Code, string Title,
     string Svg, double Aspect, double WidthFactor, string? ImageFile = null,
-    bool NoPole = false);
+    bool NoPole = false, bool Vehicle = false);
