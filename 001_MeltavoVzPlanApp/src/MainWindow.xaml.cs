@@ -16,12 +16,16 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Microsoft.Win32;
 using Meltavo.VzPlan.App.Controls;
+using Meltavo.VzPlan.App.Designer;
 using Meltavo.VzPlan.App.Dialogs;
 using Meltavo.VzPlan.App.Map;
 using Meltavo.VzPlan.App.Services;
 using Meltavo.VzPlan.Core;
+using Meltavo.VzPlan.Core.Catalog;
+using Meltavo.VzPlan.Core.Designer;
 using Meltavo.VzPlan.Core.Geometry;
 using Meltavo.VzPlan.Core.Licensing;
 using Meltavo.VzPlan.Core.Maps;
@@ -539,4 +543,278 @@ public partial class MainWindow : Window, IMapPackageHost
         else
             CancelPick();
     });
+
+    // --- Pfosten setzen, auswählen, bearbeiten -------------------------------------
+
+    /// <summary>Breite eines Schilds mit Breitenfaktor 1 in Bildpunkten, wie map.html es zeichnet.</summary>
+    private const double SignBasePx = 32;
+
+    /// <summary>Die gewählten Pfosten in Auswahlreihenfolge; der erste ist die Vorlage.</summary>
+    private IEnumerable<SignPost> SelectedPosts => _selection.Select(FindPost).OfType<SignPost>();
+
+    private SignPost? FindPost(Guid id) => _plan?.Posts.FirstOrDefault(p => p.Id == id);
+
+    /// <summary>Legt einen Plan an, wenn keiner offen ist; bricht der Anwender ab, bleibt es ohne.</summary>
+    private void EnsurePlan()
+    {
+        if (_plan is null && CreatePlan() is { } plan) OpenPlan(plan);
+    }
+
+    /// <summary>Überträgt <see cref="_selection"/> auf Editor und Karte.</summary>
+    private void ApplySelection()
+    {
+        _selection.RemoveAll(id => FindPost(id) is null);
+        _selectedPostId = _selection.Count > 0 ? _selection[0] : null;
+        if (_selection.Count > 1 && SelectedPost is { } first)
+            PostEditor.ShowMultiple(_selection.Count,
+                first.Signs.FirstOrDefault() is { } sign ? _signs.Resolve(sign)?.Code ?? sign.SignRef : "Pfosten ohne Schild");
+        else PostEditor.Show(SelectedPost);
+        UpdateAlignmentUi();
+        RefreshMap();
+    }
+
+    /// <summary>Klick auf einen Pfosten; mit Umschalt/Strg kommt er zur Auswahl hinzu oder fällt heraus.</summary>
+    private void OnPostClicked(Guid id, bool shift) => Dispatcher.BeginInvoke(() =>
+    {
+        if (_pick is not null || FindPost(id) is null) return;
+        _selectedBarrierId = null;
+        _selectedArrowId = null;
+        if (!shift) _selection.Clear();
+        if (!_selection.Remove(id)) _selection.Add(id);
+        ApplySelection();
+    });
+
+    private void AddPost(double lat, double lon, SnapResult? snap)
+    {
+        var post = new SignPost { Position = new GeoPoint(lat, lon) };
+        if (snap is not null) ApplySnap(post, snap, _settings.DefaultSideOffsetM);
+        if (!IsInPlanningArea(post.Position)) return;
+        EnsurePlan();
+        if (_plan is null) return;
+        if (string.IsNullOrEmpty(_plan.RegionKey)) _plan.RegionKey = RegionKeyAt(post.Position);
+        _plan.Posts.Add(post);
+        SavePlan();
+        _selection.Clear();
+        _selection.Add(post.Id);
+        ApplySelection();
+    }
+
+    private void MovePost(Guid id, double lat, double lon)
+    {
+        var position = new GeoPoint(lat, lon);
+        if (!IsInPlanningArea(position)) { RefreshMap(); return; }
+        ModifyPost(id, post => post.Position = position);
+    }
+
+    /// <summary>Ändert einen Pfosten, speichert den Plan und zeichnet Editor und Karte neu.</summary>
+    private void ModifyPost(Guid id, Action<SignPost> change)
+    {
+        if (FindPost(id) is not { } post) return;
+        change(post);
+        SavePlan();
+        if (id == _selectedPostId) PostEditor.Refresh();
+        UpdateAlignmentUi();
+        RefreshMap();
+    }
+
+    private void DeletePosts(IReadOnlyCollection<Guid> ids)
+    {
+        if (_plan is null || _plan.Posts.RemoveAll(p => ids.Contains(p.Id)) == 0) return;
+        // Maße, deren Ende an einem gelöschten Pfosten hing, verlieren ihren Bezug.
+        _plan.Distances.RemoveAll(d => ids.Contains(d.FromPostId) || ids.Contains(d.ToPostId));
+        SavePlan();
+        ApplySelection();
+        SetHint((ids.Count == 1 ? "Pfosten" : $"{ids.Count} Pfosten") + " gelöscht (Strg+Z macht es rückgängig).");
+    }
+
+    private void DeletePost(Guid id) => DeletePosts([id]);
+
+    private void DeleteSelection() => DeletePosts(SelectedPosts.Select(p => p.Id).ToList());
+
+    private void MoveDistanceLabel(Guid id, double dx, double dy) => ChangeDistance(id, d =>
+    {
+        d.LabelOffsetX = Math.Round(dx);
+        d.LabelOffsetY = Math.Round(dy);
+    });
+
+    /// <summary>„An Vorlage ausrichten“: alle gewählten Pfosten drehen wie der zuerst gewählte.</summary>
+    private void AlignSelectionToFirst()
+    {
+        var posts = SelectedPosts.ToList();
+        if (posts.Count < 2) return;
+        foreach (var post in posts.Skip(1))
+        {
+            post.RotationDeg = posts[0].RotationDeg;
+            post.AlignOnFirstSign = false;
+        }
+        SavePlan();
+        RefreshMap();
+        SetHint($"{posts.Count - 1} Pfosten an der Vorlage ausgerichtet.");
+    }
+
+    /// <summary>Ein eingerasteter Pfosten ohne Schilder richtet sich mit dem ersten Schild an seiner Straße aus.</summary>
+    private void AlignOnFirstSignIfPending(SignPost? post)
+    {
+        if (post is not { AlignOnFirstSign: true } || post.Signs.Count + post.BackSigns.Count == 0) return;
+        if (!ReapplyOffset(post, post.SideOffsetM ?? _settings.DefaultSideOffsetM)) return;
+        post.AlignOnFirstSign = false;
+        AutoCallout(post);
+    }
+
+    /// <summary>Meter je Bildpunkt beim Zoom der Karte (Web-Mercator, 512er-Kacheln wie in SnapAt).</summary>
+    private double MetersPerPixel(double lat) =>
+        40075016.686 * Math.Cos(lat * Math.PI / 180) / (512 * Math.Pow(2, _pointerZoom));
+
+    /// <summary>Breite und Höhe des Schilderstapels in Bildpunkten.</summary>
+    private (double Width, double Height) StackSizePx(SignPost post)
+    {
+        var signs = ToMapSigns(post.Signs);
+        var size = SignBasePx * _settings.SignScale * post.Scale;
+        return (signs.Select(s => s.Width * size).DefaultIfEmpty().Max(), signs.Sum(s => s.Width * size / s.Aspect));
+    }
+
+    /// <summary>Rückt die Schilder so weit ab, dass sie weder Fahrbahn noch andere Pfosten verdecken.</summary>
+    private void AutoCallout(SignPost post)
+    {
+        if (_roads is null || StackSizePx(post).Height <= 0) return;
+        var projection = _roads.Projection;
+        var metersPerPixel = MetersPerPixel(post.Position.Lat);
+        OrientedRect Frame(SignPost p)
+        {
+            var (width, height) = StackSizePx(p);
+            var center = projection.ToLocal(p.Position) + new Vec(p.CalloutOffsetX, -p.CalloutOffsetY) * metersPerPixel;
+            return new OrientedRect(center, new Vec(0, 1), height / 2 * metersPerPixel, width / 2 * metersPerPixel);
+        }
+        var others = _plan?.Posts.Where(p => p.Id != post.Id).Select(Frame).ToList() ?? [];
+        post.CalloutOffsetX = post.CalloutOffsetY = 0;
+        post.Beside = null;
+        if (CalloutPlacement.FindOffset(Frame(post), _roads.ClearanceToRoads, others, CalloutMarginPx * metersPerPixel,
+                CalloutStepPx * metersPerPixel, CalloutMaxPx * metersPerPixel) is not { } offset) return;
+        post.CalloutOffsetX = Math.Round(offset.X / metersPerPixel);
+        post.CalloutOffsetY = Math.Round(-offset.Y / metersPerPixel);
+    }
+
+    /// <summary>Setzt die Schilder neben die Fahrbahn auf der Seite des Pfostens: vom Pfosten bis zum
+    /// Fahrbahnrand in Metern, dann 8 px Abstand und der halbe Stapel in Bildpunkten.</summary>
+    private void CalloutBesideRoad(SignPost post, RoadHit hit)
+    {
+        var projection = _roads!.Projection;
+        var edge = projection.ToLocal(PostPlacement.AlignToRoad(post.Position, post.RotationDeg, hit, 0, projection).Position);
+        var across = (edge - projection.ToLocal(hit.Point)).Normalized;
+        var (width, height) = StackSizePx(post);
+        post.CalloutOffsetX = post.CalloutOffsetY = 0;
+        post.Beside = new Core.Plans.CalloutBesideRoad
+        {
+            AcrossDeg = across.Bearing,
+            Meters = Math.Max(0, (edge - projection.ToLocal(post.Position)).Dot(across)),
+            Pixels = 8 + Math.Abs(across.X) * width / 2 + Math.Abs(across.Y) * height / 2,
+            AlongDeg = hit.SegmentBearing,
+            AlongPixels = 0,
+            At = post.Position,
+        };
+    }
+
+    // --- Modi ----------------------------------------------------------------------
+
+    private void SetPlacing(bool on)
+    {
+        PlaceButton.IsChecked = on;
+        if (on) return;
+        _pasteTemplate = null;
+        _placeRepeatedly = false;
+        HideSnap();
+    }
+
+    private void PlaceButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (PlaceButton.IsChecked != true)
+        {
+            SetPlacing(false);
+            SetHint(null);
+            return;
+        }
+        if (BarrierButton.IsChecked == true) SetDrawingBarrier(false);
+        if (ArrowButton.IsChecked == true) SetDrawingArrow(false);
+        CancelPick();
+        SetPlacing(true);
+        // Mit Umschalt bleibt das Setzen für weitere Pfosten an.
+        _placeRepeatedly = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+        SetHint("In die Karte klicken, um einen Pfosten zu setzen (Esc bricht ab).");
+    }
+
+    /// <summary>Esc: Setzen, Einfügen, Messen, Absperrband und Pfeil beenden.</summary>
+    private void EscapeModes()
+    {
+        SetPlacing(false);
+        if (_pick is not null) CancelPick();
+        if (BarrierButton.IsChecked == true) SetDrawingBarrier(false);
+        if (ArrowButton.IsChecked == true) SetDrawingArrow(false);
+        SetHint(null);
+    }
+
+    private void ApplyToolbarScale() =>
+        Toolbar.LayoutTransform = new ScaleTransform(_settings.ToolbarScale, _settings.ToolbarScale);
+
+    // --- Zeichen, Designer, Menü ----------------------------------------------------
+
+    private void EditCustomSign(CustomSign? sign)
+    {
+        if (CustomSignDialog.Edit(this, sign) is { } edited) _signs.SaveCustom(edited);
+    }
+
+    private void DeleteCustomSign(CustomSign sign)
+    {
+        if (MessageBox.Show(this, $"Eigenes Zeichen „{sign.Name}“ löschen? Pfosten, die es tragen, zeigen es danach nicht mehr.",
+                "Eigenes Zeichen löschen", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            _signs.DeleteCustom(sign);
+    }
+
+    /// <summary>Öffnet den Designer (ein Fenster); gespeicherte Zeichen erscheinen sofort im Katalog.</summary>
+    private void OpenDesigner(string? nr = null)
+    {
+        if (_designer is null)
+        {
+            _sinnbilder ??= new PiktogrammKatalog(Path.Combine(AppContext.BaseDirectory, "sinnbilder"), AppPaths.Default.PictogramDirectory);
+            _designer = new DesignerFenster(_signs, _signs.Designs, _sinnbilder, _signs.ReloadDesigns) { Owner = this };
+            _designer.Closed += (_, _) => _designer = null;
+            _designer.Show();
+        }
+        _designer.Activate();
+        if (nr is not null) _designer.Oeffne(nr);
+    }
+
+    private void DeleteDesign(string nr)
+    {
+        if (MessageBox.Show(this, $"Designer-Zeichen {nr} löschen? Pfosten, die es tragen, zeigen es danach nicht mehr.",
+                "Designer-Zeichen löschen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        _signs.Designs.Loesche(nr);
+        _signs.ReloadDesigns();
+    }
+
+    private void Exit_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void NewCustomSign_Click(object sender, RoutedEventArgs e) => EditCustomSign(null);
+
+    private void Designer_Click(object sender, RoutedEventArgs e) => OpenDesigner();
+
+    private void MapPackages_Click(object sender, RoutedEventArgs e) => OpenMapPackages(this);
+
+    private void License_Click(object sender, RoutedEventArgs e) => ShowLicenseDialog(this);
+
+    private void Info_Click(object sender, RoutedEventArgs e) =>
+        InfoDialog.Open(this, _licenseState, _packages, ShowLicenseDialog, OpenMapPackages);
+
+    /// <summary>Merkt Fenstergröße und Spaltenbreiten für den nächsten Start.</summary>
+    private void Window_Closing(object? sender, CancelEventArgs e)
+    {
+        var bounds = WindowState == WindowState.Normal ? new Rect(Left, Top, ActualWidth, ActualHeight) : RestoreBounds;
+        _settings.WindowWidth = bounds.Width;
+        _settings.WindowHeight = bounds.Height;
+        _settings.WindowMaximized = WindowState == WindowState.Maximized;
+        _settings.CatalogPaneWidth = CatalogColumn.ActualWidth;
+        _settings.PostPaneWidth = PostColumn.ActualWidth;
+        _settingsStore.Save(_settings);
+        _designer?.Close();
+        if (_restartAfterClose && Environment.ProcessPath is { } exe) System.Diagnostics.Process.Start(exe);
+    }
 }
