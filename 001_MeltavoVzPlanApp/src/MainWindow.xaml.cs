@@ -719,6 +719,7 @@ public partial class MainWindow : Window, IMapPackageHost
     private void SetPlacing(bool on)
     {
         PlaceButton.IsChecked = on;
+        _map.SetPlacing(on);
         if (on) return;
         _pasteTemplate = null;
         _placeRepeatedly = false;

@@ -117,6 +117,9 @@ public sealed class MapController
 
     public void ShowSnap(GeoPoint? point, string? label = null) => Send("snap", new { point = Point(point), label });
 
+    /// <summary>Beim Setzen gehen Klicks in die Karte, nicht an Pfosten oder die Auswahl.</summary>
+    public void SetPlacing(bool on) => Send("placing", new { on });
+
     public void SetDrawingArrow(bool on) => Send("drawArrow", new { on });
 
     public void SetDrawingBarrier(bool on) => Send("drawBarrier", new { on });
