@@ -289,7 +289,7 @@ public partial class MainWindow : Window, IMapPackageHost
         // Roads are loaded before the map is shown. The final refresh redraws the plan on the new
         // packages.
         LoadRoadNetwork(_packages);
-        _map.Show(_packages, _settings.StartZoom, _settings.LastCenterLat, _settings.LastCenterLon, _area);
+        _map.Show(_packages, _settings.StartZoom ?? _settings.LastZoom, _settings.LastCenterLat, _settings.LastCenterLon, _area);
         RefreshMap();
     }
 

@@ -805,6 +805,57 @@ public partial class MainWindow : Window, IMapPackageHost
     private void Info_Click(object sender, RoutedEventArgs e) =>
         InfoDialog.Open(this, _licenseState, _packages, ShowLicenseDialog, OpenMapPackages);
 
+    /// <summary>Einstellungen übernehmen; eine andere Plandatenbank gilt nach einem Neustart.</summary>
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        if (SettingsDialog.Ask(this, _settings) is not { } result) return;
+        _settings.StartZoom = result.FixedStartZoom;
+        _settings.SignScale = result.SignScale;
+        _settings.ToolbarScale = result.ToolbarScale;
+        ApplyToolbarScale();
+        _settings.ExportPixelRatio = result.ExportPixelRatio;
+        _settings.ExportFormat = result.ExportFormat;
+        _settings.ExportLegend = result.ExportLegend;
+        _settings.LegendCreator = result.LegendCreator;
+        _settings.LegendOrganisation = result.LegendOrganisation;
+        _settings.LegendLogoFile = result.LegendLogoFile;
+        _settings.LastExportDirectory = result.ExportDirectory.Length > 0 ? result.ExportDirectory : null;
+        if (result.ResetLayout)
+        {
+            var defaults = new UserSettings();
+            _settings.CatalogPaneWidth = defaults.CatalogPaneWidth;
+            _settings.PostPaneWidth = defaults.PostPaneWidth;
+            CatalogColumn.Width = new GridLength(defaults.CatalogPaneWidth);
+            PostColumn.Width = new GridLength(defaults.PostPaneWidth);
+        }
+        ApplyDefaultOffset(result.DefaultSideOffsetM);
+
+        bool databaseChanged = result.DatabasePath != _settings.DatabasePath;
+        if (databaseChanged && result.CopyDatabase && result.DatabasePath.Length > 0)
+        {
+            var current = _settings.DatabasePath.Length > 0 ? _settings.DatabasePath : AppPaths.Default.PlanDatabase;
+            try
+            {
+                DatabaseFile.Copy(current, result.DatabasePath);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Data.Common.DbException)
+            {
+                MessageBox.Show(this, "Die Plandatenbank konnte nicht kopiert werden:\n" + ex.Message, "Einstellungen",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                databaseChanged = false;
+            }
+        }
+        if (databaseChanged) _settings.DatabasePath = result.DatabasePath;
+        _settingsStore.Save(_settings);
+        RefreshMap();
+        if (databaseChanged && MessageBox.Show(this, "Die neue Plandatenbank wird nach einem Neustart verwendet. Jetzt neu starten?",
+                "Einstellungen", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        {
+            _restartAfterClose = true;
+            Close();
+        }
+    }
+
     /// <summary>Merkt Fenstergröße und Spaltenbreiten für den nächsten Start.</summary>
     private void Window_Closing(object? sender, CancelEventArgs e)
     {

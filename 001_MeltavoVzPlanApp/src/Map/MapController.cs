@@ -85,7 +85,7 @@ public sealed class MapController
         await _pageReady.Task;
     }
 
-    /// <summary>Zeigt die Kacheln der Pakete; ohne feste Startzoomstufe die zuletzt gezeigte Stelle.</summary>
+    /// <summary>Zeigt die Kacheln der Pakete und stellt die Karte auf Mitte und Zoomstufe.</summary>
     public void Show(IReadOnlyList<MapPackage> packages, double? startZoom, double lat, double lon, PlanningArea? area) =>
         Send("show", new
         {
