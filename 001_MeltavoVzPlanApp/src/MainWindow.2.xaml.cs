@@ -15,7 +15,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Meltavo.VzPlan.App.Dialogs;
 using Meltavo.VzPlan.App.Map;
+using Meltavo.VzPlan.Core;
 using Meltavo.VzPlan.Core.Geometry;
+using Meltavo.VzPlan.Core.Maps;
 using Meltavo.VzPlan.Core.Plans;
 using Meltavo.VzPlan.Core.Settings;
 using Meltavo.VzPlan.Core.Catalog;
@@ -455,7 +457,7 @@ public partial class MainWindow : Window, IMapPackageHost
         // This gives Web Mercator metres per pixel: the equatorial circumference times
         // cos(latitude), divided by 512 · 2^zoom. Example: at latitude 0 and zoom 17, 40075016.686
         // / 67108864 ≈ 0.597 m per pixel.
-        var metersPerPixel = 40075016.686 * Math.Cos(point.Lat * Math.PI / 180) / (512 * Math.Pow(2, _pointerZoom));
+        var metersPerPixel = MetersPerPixel(point.Lat);
         var radius = Math.Clamp(SnapRadiusPx * metersPerPixel, 1, 40);
         // _roads is non-null here, because MagnetActive returns false without roads.
         return _roads!.SnapPost(point, radius, sideOffsetM ?? _settings.DefaultSideOffsetM);
@@ -501,21 +503,21 @@ public partial class MainWindow : Window, IMapPackageHost
 
     // --- Kartenpakete (IMapPackageHost) ----------------------------------------------
 
-    Meltavo.VzPlan.Core.Licensing.LicenseState IMapPackageHost.LicenseState => _licenseState;
+    Core.Licensing.LicenseState IMapPackageHost.LicenseState => _licenseState;
 
-    string IMapPackageHost.MapsDirectory => Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory;
+    string IMapPackageHost.MapsDirectory => AppPaths.Default.MapsDirectory;
 
     /// <summary>Spielt die Pakete ein; danach werden Straßennetz und Planungsgebiet neu geladen.</summary>
-    public IReadOnlyList<Meltavo.VzPlan.Core.Maps.MapInstallResult> InstallMapPackages(IReadOnlyList<string> files)
+    public IReadOnlyList<MapInstallResult> InstallMapPackages(IReadOnlyList<string> files)
     {
-        var results = files.Select(f => Meltavo.VzPlan.Core.Maps.MapPackage.Install(f, Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory)).ToList();
+        var results = files.Select(f => MapPackage.Install(f, AppPaths.Default.MapsDirectory)).ToList();
         ShowMaps();
         return results;
     }
 
     void IMapPackageHost.RemoveMapPackage(string regionKey)
     {
-        Meltavo.VzPlan.Core.Maps.MapPackage.Remove(Meltavo.VzPlan.Core.AppPaths.Default.MapsDirectory, regionKey);
+        MapPackage.Remove(AppPaths.Default.MapsDirectory, regionKey);
         ShowMaps();
     }
 

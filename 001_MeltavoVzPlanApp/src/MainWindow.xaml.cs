@@ -661,7 +661,7 @@ public partial class MainWindow : Window, IMapPackageHost
         AutoCallout(post);
     }
 
-    /// <summary>Meter je Bildpunkt beim Zoom der Karte (Web-Mercator, 512er-Kacheln wie in SnapAt).</summary>
+    /// <summary>Meter je Bildpunkt beim Zoom der Karte (Web-Mercator, 512er-Kacheln).</summary>
     private double MetersPerPixel(double lat) =>
         40075016.686 * Math.Cos(lat * Math.PI / 180) / (512 * Math.Pow(2, _pointerZoom));
 
