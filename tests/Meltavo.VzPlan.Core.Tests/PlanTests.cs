@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Xml.Linq;
 using Meltavo.VzPlan.Core.Catalog;
 using Meltavo.VzPlan.Core.Plans;
 
@@ -103,5 +105,25 @@ public class PlanTests
         Assert.Equal(sign.Id, CustomSign.ParseRef(sign.SignRef));
         customs.Delete(sign.Id);
         Assert.Empty(customs.List());
+    }
+
+    [Fact]
+    public void ShippedCatalogListsSignsInTheirCategoriesWithTheirSvgFiles()
+    {
+        var catalog = SignCatalog.Load(Path.Combine(AppContext.BaseDirectory, "../../../../../001_MeltavoVzPlanApp/catalog"));
+
+        Assert.Equal(6, catalog.Signs.Count);
+        foreach (var sign in catalog.Signs)
+        {
+            var svg = XDocument.Load(catalog.SvgPath(sign)).Root!;
+            double Size(string name) => double.Parse((string)svg.Attribute(name)!, CultureInfo.InvariantCulture);
+            Assert.Equal(sign.AspectRatio, Size("width") / Size("height"), 6);
+        }
+        Assert.Equal(SignCategory.Gefahrzeichen, catalog.Find("123")?.Category);
+        Assert.Equal(SignCategory.Vorfahrt, catalog.Find("206")?.Category);
+        Assert.Equal(SignCategory.Zusatzzeichen, catalog.Find("1004-30")?.Category);
+        var speed = Assert.Single(catalog.Groups, g => g.Category == SignCategory.Geschwindigkeit);
+        Assert.Equal(["274-53", "274-55"], speed.Variants.Select(s => s.Code));
+        Assert.Equal(1000 / 700.0 * .25, DeviceSizes.WidthFactor(catalog.Find("605")!), 6);
     }
 }
