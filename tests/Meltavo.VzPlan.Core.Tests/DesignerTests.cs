@@ -48,6 +48,26 @@ public class DesignerTests
     }
 
     [Fact]
+    public void EmbeddedSymbolStyleSheetKeepsItsOwnClassesAndGradients()
+    {
+        const string symbol = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 10 10\"><defs><linearGradient id=\"g\"/></defs>"
+            + "<style>.st0{fill:url(#g)}</style><rect class=\"st0\" width=\"10\" height=\"10\"/></svg>";
+        var entwurf = new SchildEntwurf
+        {
+            Elemente =
+            {
+                new EntwurfElement { Art = ElementArt.Piktogramm, X = 0, Y = 0, Breite = 100, Hoehe = 100 },
+                new EntwurfElement { Art = ElementArt.Piktogramm, X = 100, Y = 0, Breite = 100, Hoehe = 100 },
+            },
+        };
+        var svg = new SvgErzeuger(new TestMesser(), _ => symbol).Erzeuge(entwurf);
+
+        Assert.Contains(".e0_st0{fill:url(#e0_g)}", svg);
+        Assert.Contains(".e1_st0{fill:url(#e1_g)}", svg);
+        Assert.Contains("class=\"e1_st0\"", svg);
+    }
+
+    [Fact]
     public void MotorwayExitIsDrawnAsRightArrow()
     {
         var entwurf = new SchildEntwurf { Form = EntwurfForm.AusfahrtAutobahn, Hintergrund = EntwurfFarbe.Blau, Rand = EntwurfRand.Weiß };

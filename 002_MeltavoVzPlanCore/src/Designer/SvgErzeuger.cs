@@ -623,7 +623,7 @@ public sealed class SvgErzeuger
 
     /// <summary>
     /// Kopiert ein Element in den SVG-Namensraum, lässt Editor-Ballast weg und
-    /// stellt allen IDs und Verweisen das Präfix voran.
+    /// stellt allen IDs, Klassen und Verweisen das Präfix voran.
     /// </summary>
     private static XElement Bereinige(XElement quelle, string praefix, string fg, string bg)
     {
@@ -650,12 +650,14 @@ public sealed class SvgErzeuger
             if (lokal.StartsWith("on", StringComparison.OrdinalIgnoreCase)) continue;
             if (lokal == "href" && IstSkriptVerweis(wert)) continue;
             // Example with prefix e3_: id "a" becomes "e3_a", href "#a" becomes "#e3_a", and fill
-            // "url(#a)" becomes "url(#e3_a)". This keeps references pointing inside the same
-            // symbol.
+            // "url(#a)" becomes "url(#e3_a)", and class "a b" becomes "e3_a e3_b". This keeps
+            // references and style rules pointing inside the same symbol.
             if (lokal == "id")
                 wert = praefix + wert;
             else if (lokal == "href" && wert.StartsWith('#'))
                 wert = "#" + praefix + wert[1..];
+            else if (lokal == "class")
+                wert = Regex.Replace(wert, @"\S+", m => praefix + m.Value);
             else
                 wert = Regex.Replace(wert, @"url\(\s*#([^)\s]+)\s*\)",
                     m => "url(#" + praefix + m.Groups[1].Value + ")");
@@ -681,14 +683,26 @@ public sealed class SvgErzeuger
             }
             else if (knoten is XText text && !string.IsNullOrWhiteSpace(text.Value))
             {
-                // Text inside a style element is recoloured like a style attribute.
+                // Text inside a style element gets the prefix on its selectors and references and
+                // is recoloured like a style attribute.
+                var inhalt = quelle.Name.LocalName == "style" ? PraefixStil(text.Value, praefix) : text.Value;
                 kopie.Add(new XText(fg != null && bg != null && quelle.Name.LocalName == "style"
-                    ? UmfaerbenStil(text.Value, fg, bg)
-                    : text.Value));
+                    ? UmfaerbenStil(inhalt, fg, bg)
+                    : inhalt));
             }
         }
         return kopie;
     }
+
+    /// <summary>
+    /// Prefixes the class and id selectors outside the braces and every url(#…) reference of a
+    /// style sheet: ".a{fill:url(#b)}" becomes ".e3_a{fill:url(#e3_b)}" with prefix e3_.
+    /// </summary>
+    private static string PraefixStil(string stil, string praefix) =>
+        Regex.Replace(
+            Regex.Replace(stil, @"(^|\})([^{]*)", m => m.Groups[1].Value
+                + Regex.Replace(m.Groups[2].Value, @"([.#])(-?[A-Za-z_][\w-]*)", s => s.Groups[1].Value + praefix + s.Groups[2].Value)),
+            @"url\(\s*#([^)\s]+)\s*\)", m => "url(#" + praefix + m.Groups[1].Value + ")");
 
     /// <summary>
     /// Matched as substrings of namespace URIs; "xml" also catches the XML namespace of attributes
