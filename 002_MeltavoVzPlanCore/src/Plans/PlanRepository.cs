@@ -110,8 +110,9 @@ public sealed class PlanRepository
         if (string.IsNullOrWhiteSpace(plan.Name))
             plan.Name = SuggestUniqueName();
         // The stamp is set on the object before serializing, so the column and the JSON hold the
-        // same time.
+        // same time; the JSON is written in the current shape, so it gets the current schema number.
         plan.ModifiedAt = DateTimeOffset.Now;
+        plan.SchemaVersion = Plan.CurrentSchemaVersion;
         using var connection = Open();
         using var cmd = connection.CreateCommand();
         // Upserts on id: a new id inserts a row, and an existing id replaces every column. A name
