@@ -121,10 +121,11 @@ public sealed class SignLibrary
 
     public void ReloadDesigns()
     {
-        // Only cache entries with the "design:" prefix are dropped below, because just the designs
-        // changed; "veiled:" entries built from them stay.
+        // Only cache entries of designs are dropped below, plain ("design:") and veiled
+        // ("veiled:design:"), because just the designs changed.
         _designs = Designs.Lade().ToDictionary(d => d.Nr);
-        foreach (var key in _images.Keys.Where(k => k.StartsWith(DesignRefPrefix, System.StringComparison.Ordinal)).ToList())
+        foreach (var key in _images.Keys.Where(k => k.StartsWith(DesignRefPrefix, System.StringComparison.Ordinal)
+            || k.StartsWith("veiled:" + DesignRefPrefix, System.StringComparison.Ordinal)).ToList())
             _images.Remove(key);
         // The same event as for custom signs, so listeners refresh once for either kind of change.
         CustomSignsChanged?.Invoke();
@@ -407,9 +408,10 @@ public sealed class SignLibrary
     public void SaveCustom(CustomSign sign)
     {
         _customRepository.Save(sign);
-        // The stale render is dropped before the reload, so the next Image call renders the saved
-        // version; its map URL changes via ModifiedAt.
+        // The stale renders, plain and veiled, are dropped before the reload, so the next Image call
+        // renders the saved version; its map URL changes via ModifiedAt.
         _images.Remove(sign.SignRef);
+        _images.Remove("veiled:" + sign.SignRef);
         ReloadCustom();
     }
 
