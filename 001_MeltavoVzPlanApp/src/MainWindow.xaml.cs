@@ -237,8 +237,8 @@ public partial class MainWindow : Window, IMapPackageHost
 
     private void ExportButton_Click(object sender, RoutedEventArgs e)
     {
-        // Export does not start without a plan or without posts.
-        if (_plan is null || _plan.Posts.Count == 0)
+        // Export does not start without a plan or without posts, barriers and arrows.
+        if (_plan is null || _plan.Posts.Count + _plan.Barriers.Count + _plan.Arrows.Count == 0)
             return;
 
         SetPlacing(false);
@@ -394,8 +394,10 @@ public partial class MainWindow : Window, IMapPackageHost
         try
         {
             // Loading runs on a worker thread; the await resumes on the UI thread to refresh the
-            // alignment UI.
-            _roads = await Task.Run(() => RoadNetwork.Load(files));
+            // alignment UI. A load for maps that were replaced meanwhile is discarded.
+            var roads = await Task.Run(() => RoadNetwork.Load(files));
+            if (packages != _packages) return;
+            _roads = roads;
             UpdateAlignmentUi();
         }
         catch (Exception ex)

@@ -125,11 +125,11 @@ public partial class LicenseDialog : Window
         var message = string.Join("\n", results.Select(r => (r.Success ? "✔ " : "✖ ") + r.Message));
         // Map results are appended only when a license candidate was handled in this call and its
         // message is visible; otherwise they replace the text. Green needs every install to
-        // succeed and the current color not to be Failure, so a rejected license plus a successful
-        // map stays red.
+        // succeed and, when a license candidate was handled, its color not to be Failure, so a
+        // rejected license plus a successful map stays red.
         ShowResult(
             (ResultText.Visibility == Visibility.Visible && candidates.Count > 0 ? ResultText.Text + "\n" : "") + message,
-            results.All(r => r.Success) && ResultText.Foreground != Failure ? Success : Failure);
+            results.All(r => r.Success) && (candidates.Count == 0 || ResultText.Foreground != Failure) ? Success : Failure);
     }
 
     // ---------------------------------------------------------------- Drag & Drop

@@ -104,9 +104,11 @@ public partial class MapPackagesDialog : Window
 		{
 			var manifest = MapPackageFile.ReadManifest(file);
 			// A file passes without a prompt if its manifest is unreadable, its region is not
-			// installed, or its version is equal or higher by ordinal comparison. Example:
-			// installed "1.4", file "1.2" gives a negative result, so the user is asked.
-			if (manifest is null || !installed.TryGetValue(manifest.RegionKey, out var current) || string.CompareOrdinal(manifest.Version, current) >= 0)
+			// installed, or its version is equal or higher, digit runs compared as numbers. Example:
+			// installed "1.4", file "1.2" gives a negative result, so the user is asked; installed
+			// "1.9", file "1.10" passes.
+			static string Zahlen(string v) => System.Text.RegularExpressions.Regex.Replace(v, @"\d+", m => m.Value.PadLeft(20, '0'));
+			if (manifest is null || !installed.TryGetValue(manifest.RegionKey, out var current) || string.CompareOrdinal(Zahlen(manifest.Version), Zahlen(current)) >= 0)
 			{
 				return true;
 			}

@@ -59,9 +59,9 @@ public partial class PlanListWindow : Window
 	{
 		_all = _repository.List();
 		ApplyFilter();
-		// Selects the plan with the requested id if one exists, otherwise the first shown item.
-		// With no items the selection is null, which disables the selection buttons.
-		PlanList.SelectedItem = _all.FirstOrDefault(p => p.Id == select) ?? (PlanList.Items.Count > 0 ? PlanList.Items[0] : null);
+		// Selects the shown plan with the requested id if one exists, otherwise the first shown
+		// item. With no items the selection is null, which disables the selection buttons.
+		PlanList.SelectedItem = PlanList.Items.Cast<PlanSummary>().FirstOrDefault(p => p.Id == select) ?? (PlanList.Items.Count > 0 ? PlanList.Items[0] : null);
 		UpdateButtons();
 	}
 
