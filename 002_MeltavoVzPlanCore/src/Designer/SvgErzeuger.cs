@@ -659,8 +659,7 @@ public sealed class SvgErzeuger
             else if (lokal == "class")
                 wert = Regex.Replace(wert, @"\S+", m => praefix + m.Value);
             else
-                wert = Regex.Replace(wert, @"url\(\s*#([^)\s]+)\s*\)",
-                    m => "url(#" + praefix + m.Groups[1].Value + ")");
+                wert = PraefixVerweise(wert, praefix);
 
             // Colours change only when both colours are given.
             if (fg != null && bg != null)
@@ -685,8 +684,9 @@ public sealed class SvgErzeuger
             {
                 // Text inside a style element gets the prefix on its selectors and references and
                 // is recoloured like a style attribute.
-                var inhalt = quelle.Name.LocalName == "style" ? PraefixStil(text.Value, praefix) : text.Value;
-                kopie.Add(new XText(fg != null && bg != null && quelle.Name.LocalName == "style"
+                var istStil = quelle.Name.LocalName == "style";
+                var inhalt = istStil ? PraefixStil(text.Value, praefix) : text.Value;
+                kopie.Add(new XText(fg != null && bg != null && istStil
                     ? UmfaerbenStil(inhalt, fg, bg)
                     : inhalt));
             }
@@ -699,10 +699,13 @@ public sealed class SvgErzeuger
     /// style sheet: ".a{fill:url(#b)}" becomes ".e3_a{fill:url(#e3_b)}" with prefix e3_.
     /// </summary>
     private static string PraefixStil(string stil, string praefix) =>
-        Regex.Replace(
-            Regex.Replace(stil, @"(^|\})([^{]*)", m => m.Groups[1].Value
-                + Regex.Replace(m.Groups[2].Value, @"([.#])(-?[A-Za-z_][\w-]*)", s => s.Groups[1].Value + praefix + s.Groups[2].Value)),
-            @"url\(\s*#([^)\s]+)\s*\)", m => "url(#" + praefix + m.Groups[1].Value + ")");
+        PraefixVerweise(Regex.Replace(stil, @"(^|\})([^{]*)", m => m.Groups[1].Value
+            + Regex.Replace(m.Groups[2].Value, @"([.#])(-?[A-Za-z_][\w-]*)", s => s.Groups[1].Value + praefix + s.Groups[2].Value)),
+            praefix);
+
+    /// <summary>Prefixes every url(#…) reference: "url(#a)" becomes "url(#e3_a)" with prefix e3_.</summary>
+    private static string PraefixVerweise(string wert, string praefix) =>
+        Regex.Replace(wert, @"url\(\s*#([^)\s]+)\s*\)", m => "url(#" + praefix + m.Groups[1].Value + ")");
 
     /// <summary>
     /// Matched as substrings of namespace URIs; "xml" also catches the XML namespace of attributes
