@@ -111,6 +111,9 @@ public sealed class SignLibrary
 
     public const string DesignRefPrefix = "design:";
 
+    /// <summary>Cache key prefix of the pale copies that Veiled makes.</summary>
+    private const string VeiledPrefix = "veiled:";
+
     /// <summary>
     /// Returns the part after the prefix, compared ordinally: "design:12" gives "12". Any other
     /// reference gives null, so callers fall through to the catalog.
@@ -125,7 +128,7 @@ public sealed class SignLibrary
         // ("veiled:design:"), because just the designs changed.
         _designs = Designs.Lade().ToDictionary(d => d.Nr);
         foreach (var key in _images.Keys.Where(k => k.StartsWith(DesignRefPrefix, System.StringComparison.Ordinal)
-            || k.StartsWith("veiled:" + DesignRefPrefix, System.StringComparison.Ordinal)).ToList())
+            || k.StartsWith(VeiledPrefix + DesignRefPrefix, System.StringComparison.Ordinal)).ToList())
             _images.Remove(key);
         // The same event as for custom signs, so listeners refresh once for either kind of change.
         CustomSignsChanged?.Invoke();
@@ -223,7 +226,7 @@ public sealed class SignLibrary
         // Keys get a "veiled:" prefix so the pale copy and the normal image of one sign can both
         // sit in the shared cache.
         if (source is null || source.Width <= 0 || source.Height <= 0) return null;
-        key = "veiled:" + key;
+        key = VeiledPrefix + key;
         if (_images.TryGetValue(key, out var cached)) return cached;
         // Width is fixed at 240 px and height follows the source ratio: a 100×50 source gives
         // 240×120, and a very flat source still gets at least 1 px.
@@ -411,7 +414,7 @@ public sealed class SignLibrary
         // The stale renders, plain and veiled, are dropped before the reload, so the next Image call
         // renders the saved version; its map URL changes via ModifiedAt.
         _images.Remove(sign.SignRef);
-        _images.Remove("veiled:" + sign.SignRef);
+        _images.Remove(VeiledPrefix + sign.SignRef);
         ReloadCustom();
     }
 
