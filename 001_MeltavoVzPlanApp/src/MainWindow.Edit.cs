@@ -92,13 +92,13 @@ public partial class MainWindow : Window, Dialogs.IMapPackageHost
         // `BeginInvoke` queues each handler on the window's dispatcher, so the plan changes on the
         // UI thread after the map's event call has returned.
         _map.ArrowCreated += (shaft, head) =>
-            Dispatcher.BeginInvoke(new Action(() => AddArrow(shaft, head)));
+            Dispatcher.BeginInvoke(() => AddArrow(shaft, head));
         _map.ArrowChanged += (id, shaft, head) =>
-            Dispatcher.BeginInvoke(new Action(() => ChangeArrow(id, shaft, head)));
+            Dispatcher.BeginInvoke(() => ChangeArrow(id, shaft, head));
         _map.ArrowSelected += id =>
-            Dispatcher.BeginInvoke(new Action(() => SelectArrow(id)));
+            Dispatcher.BeginInvoke(() => SelectArrow(id));
         _map.ArrowDeleteRequested += id =>
-            Dispatcher.BeginInvoke(new Action(() => DeleteArrow(id)));
+            Dispatcher.BeginInvoke(() => DeleteArrow(id));
     }
 
     /// <summary>
@@ -251,13 +251,13 @@ public partial class MainWindow : Window, Dialogs.IMapPackageHost
     private void WireBarrierEvents()
     {
         _map.BarrierCreated += (points, closed) =>
-            Dispatcher.BeginInvoke(new Action(() => AddBarrier(points, closed)));
+            Dispatcher.BeginInvoke(() => AddBarrier(points, closed));
         _map.BarrierChanged += (id, points, closed) =>
-            Dispatcher.BeginInvoke(new Action(() => ChangeBarrier(id, points, closed)));
+            Dispatcher.BeginInvoke(() => ChangeBarrier(id, points, closed));
         _map.BarrierSelected += id =>
-            Dispatcher.BeginInvoke(new Action(() => SelectBarrier(id)));
+            Dispatcher.BeginInvoke(() => SelectBarrier(id));
         _map.BarrierDeleteRequested += id =>
-            Dispatcher.BeginInvoke(new Action(() => DeleteBarrier(id)));
+            Dispatcher.BeginInvoke(() => DeleteBarrier(id));
     }
 
     private void BarrierButton_Click(object sender, RoutedEventArgs e) => SetDrawingBarrier(BarrierButton.IsChecked == true);

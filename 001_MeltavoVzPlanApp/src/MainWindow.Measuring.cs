@@ -285,7 +285,7 @@ public partial class MainWindow : Window, IMapPackageHost
         if (MeasureEndOf(distance.ToPostId, distance.ToPoint) is not { } to) return;
         // A drop on a post that MeasureEndOf can resolve binds the end to that post. Any other
         // drop becomes a free point without a way id.
-        var target = postId is { } id2 && MeasureEndOf(id2, null) is { } end
+        var target = postId is { } dropPostId && MeasureEndOf(dropPostId, null) is { } end
             ? end
             : new MeasureEnd(null, point, null);
         // The check compares only post ids, so free points at the same position as the other end
@@ -394,7 +394,7 @@ public partial class MainWindow : Window, IMapPackageHost
 
         // Zielpunkt entlang derselben Straße vom Bezugspfosten aus; ausgerichtet wird wie beim
         // Ausrichten an der Straße.
-        var projection2 = _roads.Projection;
+        var roadProjection = _roads.Projection;
         // The target point lies the chosen distance from the reference along the same street. The
         // current position and both way ids are passed to the search.
         var target = _roads.PointAtRoadDistanceOnSameStreet(
@@ -408,7 +408,7 @@ public partial class MainWindow : Window, IMapPackageHost
         }
         // The vector runs from the target to the reference, so its bearing points back toward the
         // reference.
-        var away = projection2.ToLocal(reference.Position) - projection2.ToLocal(target.Point);
+        var away = roadProjection.ToLocal(reference.Position) - roadProjection.ToLocal(target.Point);
         var chosen = away.Bearing;
         var roadBearing = target.SegmentBearing;
         // Of the road bearing and its opposite, the one within 90 degrees of the direction to the
@@ -417,11 +417,11 @@ public partial class MainWindow : Window, IMapPackageHost
         var signNormal = Angles.Difference(roadBearing, chosen) <= 90 ? roadBearing : roadBearing + 180;
         // A point off the target at bearing signNormal + 90 is handed to AlignToRoad as the
         // sign-side position.
-        var signGeo = projection2.ToGeo(projection2.ToLocal(target.Point) + Vec.FromBearing(signNormal + 90));
+        var signGeo = roadProjection.ToGeo(roadProjection.ToLocal(target.Point) + Vec.FromBearing(signNormal + 90));
         // The post's own side offset takes precedence over the default. It is stored back into the
         // post together with the new way id.
         var offset = post.SideOffsetM ?? _settings.DefaultSideOffsetM;
-        var placement = PostPlacement.AlignToRoad(signGeo, signNormal, target, offset, projection2);
+        var placement = PostPlacement.AlignToRoad(signGeo, signNormal, target, offset, roadProjection);
         ModifyPost(post.Id, p =>
         {
             p.Position = placement.Position;

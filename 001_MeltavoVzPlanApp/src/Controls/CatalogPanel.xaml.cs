@@ -416,7 +416,7 @@ public partial class CatalogPanel : UserControl
         {
             // Nothing changes if no window hosts the panel or the dialog yields no name.
             var owner = Window.GetWindow(this);
-            if (owner != null && Meltavo.VzPlan.App.Dialogs.TextInputDialog.Ask(owner, "Kombination umbenennen", "Name:", combination.Name) is { } name)
+            if (owner != null && TextInputDialog.Ask(owner, "Kombination umbenennen", "Name:", combination.Name) is { } name)
             {
                 // The shared combination object is renamed in place, then saved via the event and
                 // redrawn.

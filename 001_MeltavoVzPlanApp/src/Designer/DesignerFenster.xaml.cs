@@ -499,9 +499,9 @@ public partial class DesignerFenster : Window
         EbenenAktualisieren();
         // Size in UTF-8 bytes. From 1024 bytes on it is shown in KB with one decimal, e.g. 2560
         // bytes → "2,5 KB".
-        int byte_ = System.Text.Encoding.UTF8.GetByteCount(_svg);
+        int bytes = System.Text.Encoding.UTF8.GetByteCount(_svg);
         InfoText.Text = $"Größe: {_flaeche.Breite:0} × {_flaeche.Hoehe:0} · SVG "
-            + (byte_ < 1024 ? byte_ + " Byte" : (byte_ / 1024.0).ToString("0.#", De) + " KB");
+            + (bytes < 1024 ? bytes + " Byte" : (bytes / 1024.0).ToString("0.#", De) + " KB");
         Titelzeile();
     }
 
@@ -675,8 +675,8 @@ public partial class DesignerFenster : Window
         {
             // Elsewhere the press selects the element under the pointer, or clears the selection
             // on empty space. Automatic elements can be selected but not moved.
-            var p2 = ZuEntwurf(p);
-            var getroffen = EntwurfGeometrie.ElementBei(_entwurf, p2.X, p2.Y, _messer);
+            var punkt = ZuEntwurf(p);
+            var getroffen = EntwurfGeometrie.ElementBei(_entwurf, punkt.X, punkt.Y, _messer);
             Waehle(getroffen);
             _modus = getroffen is not null && !EntwurfGeometrie.IstAutomatisch(getroffen)
                 ? Modus.Verschieben : Modus.Keiner;
@@ -739,13 +739,13 @@ public partial class DesignerFenster : Window
                 bool links = _ecke == 0 || _ecke == 3;
                 bool oben = _ecke == 0 || _ecke == 1;
                 bool unverzerrt = el.Art is ElementArt.Katalog or ElementArt.Sinnbild;
-                double breite1 = Math.Max(unverzerrt ? 10 : 4,
+                double neueBreite = Math.Max(unverzerrt ? 10 : 4,
                     _startBreite + (links ? -ix : ix));
-                double hoehe1 = unverzerrt
-                    ? Math.Max(10, _startHoehe * breite1 / Math.Max(1, _startBreite))
+                double neueHoehe = unverzerrt
+                    ? Math.Max(10, _startHoehe * neueBreite / Math.Max(1, _startBreite))
                     : Math.Max(2, _startHoehe + (oben ? -iy : iy));
-                el.Breite = Math.Round(breite1, 1);
-                el.Hoehe = Math.Round(hoehe1, 1);
+                el.Breite = Math.Round(neueBreite, 1);
+                el.Hoehe = Math.Round(neueHoehe, 1);
                 // For left or top corners the opposite edge stays fixed because X or Y moves.
                 // Example: a 100 × 50 symbol dragged at corner 0 by ix −20 becomes 120 × 60, with
                 // X 20 further left and Y 10 higher.
@@ -844,8 +844,8 @@ public partial class DesignerFenster : Window
     /// </summary>
     private static string Z(double v) => Math.Round(v, 1).ToString("0.#", De);
     private static bool Zahl(string text, out double wert)
-        => double.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
-               System.Globalization.CultureInfo.InvariantCulture, out wert);
+        => double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float,
+               CultureInfo.InvariantCulture, out wert);
 
     /// <summary>
     /// Zeigt die Werte in den Eingabefeldern. Solange das Feld gerade selbst getippt wird, bleibt
