@@ -210,8 +210,8 @@ public partial class MainWindow : Window, IMapPackageHost
         });
         _map.PostScaled += (id, scale) => ModifyPost(id, post =>
         {
-            // Scale is kept between PostScaleMin and 3.0.
-            scale = Math.Clamp(scale, PostScaleMin, 3.0);
+            // Scale is kept between PostScaleMin and PostScaleMax.
+            scale = Math.Clamp(scale, PostScaleMin, PostScaleMax);
             if (post.Beside is { } beside)
             {
                 const double baseWidth = 8.0;
@@ -328,14 +328,14 @@ public partial class MainWindow : Window, IMapPackageHost
 
     /// <summary>
     /// Signs without a map URL or resolved sign info are left off the map. Comments always get
-    /// width factor 3.0.
+    /// the width factor <see cref="CommentBubble.WidthFactor"/>.
     /// </summary>
     private List<MapSign> ToMapSigns(IEnumerable<PostSign> signs) =>
         signs
             .Select(s => new { sign = s, url = _signs.MapUrl(s), info = _signs.Resolve(s) })
             .Where(s => s.url is not null && s.info is not null)
             .Select(s => new MapSign(s.url!, s.info!.AspectRatio,
-                s.sign.IsComment ? 3.0 : _signs.WidthFactor(s.sign.SignRef),
+                s.sign.IsComment ? CommentBubble.WidthFactor : _signs.WidthFactor(s.sign.SignRef),
                 s.sign.Covered, s.sign.IsComment, SpecialGraphics.IsPoleless(s.sign), _signs.IsSupplement(s.sign.SignRef),
                 s.sign.Existing))
             .ToList();

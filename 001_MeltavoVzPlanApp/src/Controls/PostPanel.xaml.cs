@@ -204,13 +204,13 @@ public partial class PostPanel : UserControl
 
         // Tape and veil mark a sign that is already on the post rather than adding one, so
         // choosing them here only explains that they must be dragged onto a sign.
-        if (signRef == "special:cover")
+        if (signRef == PostSign.CoverRef)
         {
             HintRequested?.Invoke("Abdeckband auf das Schild am Pfosten ziehen, das gestrichen werden soll.");
             return;
         }
 
-        if (signRef == "special:veil")
+        if (signRef == PostSign.VeilRef)
         {
             HintRequested?.Invoke("Schleier auf ein Schild am Pfosten ziehen, das bereits steht (Bestand) – es wird dann blass dargestellt.");
             return;
@@ -265,7 +265,7 @@ public partial class PostPanel : UserControl
     /// </summary>
     private PostSign? CreateSign(string signRef)
     {
-        if (signRef == "special:comment")
+        if (signRef == PostSign.CommentRef)
         {
             string? text = AskCommentText("");
             return text == null ? null : new PostSign { SignRef = signRef, Text = text };
@@ -339,7 +339,6 @@ public partial class PostPanel : UserControl
         }
 
         // Entfernen-Knopf (rotes Kreuz), nur beim Überfahren mit der Maus sichtbar.
-        Grid rootrow = item;
         // Hidden instead of Collapsed keeps the layout from shifting when hovering shows the
         // button.
         Button remove = new()
@@ -358,7 +357,7 @@ public partial class PostPanel : UserControl
             Changed();
         };
         // Column 1 holds the sign and column 2 the buttons. Column 0 stays empty for balance.
-        Grid.SetColumn(rootrow, 1);
+        Grid.SetColumn(item, 1);
         Grid.SetColumn(remove, 2);
         FrameworkElement? veilButton = null;
         if (sign.Existing)
@@ -377,8 +376,7 @@ public partial class PostPanel : UserControl
                 Cursor = Cursors.Hand,
                 Content = new Image
                 {
-                    Source = _library.SvgImage("special:veil",
-                        """<svg xmlns="http://www.w3.org/2000/svg" width="100" height="100" viewBox="0 0 100 100"><circle cx="50" cy="54" r="34" fill="#ffffff" stroke="#c1121f" stroke-width="9"/><path d="M12,8 Q50,0 88,8 L90,93 Q80,86 70,93 Q60,86 50,93 Q40,86 30,93 Q20,86 10,93 Z" fill="#ffffff" fill-opacity="0.74" stroke="#8d96a1" stroke-width="2.5" stroke-linejoin="round"/><path d="M30,9 Q27,50 30,89 M50,5 Q53,50 50,89 M70,9 Q73,50 70,89" fill="none" stroke="#aab2bc" stroke-width="2"/></svg>"""),
+                    Source = _library.SvgImage(PostSign.VeilRef, SignLibrary.VeilTileSvg),
                     Stretch = Stretch.Uniform,
                 },
             };
@@ -471,15 +469,14 @@ public partial class PostPanel : UserControl
         dragHandle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RemoveColumnWidthValue) });
         dragHandle.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         dragHandle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RemoveColumnWidthValue) });
-        dragHandle.Children.Add(rootrow);
+        dragHandle.Children.Add(item);
         dragHandle.Children.Add(remove);
         // SignIndexAt and InsertIndex find items by this int Tag. The drop indicator has no Tag
         // and so is never counted as a sign.
         dragHandle.Tag = index;
-        Grid dragHandle1 = dragHandle;
         if (veilButton != null)
         {
-            dragHandle1.Children.Add(veilButton);
+            dragHandle.Children.Add(veilButton);
         }
 
         dragHandle.MouseEnter += (_, _) => remove.Visibility = Visibility.Visible;
@@ -549,16 +546,16 @@ public partial class PostPanel : UserControl
     {
         // Tape and veil are accepted only over a sign. Any SignRef or combination is a copy, and a
         // reorder is a move. Tape and veil show no insert marker because they insert nothing.
-        bool cover = e.Data.GetData("Meltavo.VzPlan.SignRef") as string == "special:cover";
-        bool overlay = e.Data.GetData("Meltavo.VzPlan.SignRef") as string == "special:veil";
-        bool combination = e.Data.GetDataPresent("Meltavo.VzPlan.SignRef")
+        bool cover = e.Data.GetData("Meltavo.VzPlan.SignRef") as string == PostSign.CoverRef;
+        bool veil = e.Data.GetData("Meltavo.VzPlan.SignRef") as string == PostSign.VeilRef;
+        bool copy = e.Data.GetDataPresent("Meltavo.VzPlan.SignRef")
                            || e.Data.GetDataPresent("Meltavo.VzPlan.Combination");
         bool move = e.Data.GetDataPresent("Meltavo.VzPlan.PostSignIndex");
-        e.Effects = _post != null && (!(cover || overlay) || SignIndexAt(e) != null)
-            ? combination ? DragDropEffects.Copy : move ? DragDropEffects.Move : DragDropEffects.None
+        e.Effects = _post != null && (!(cover || veil) || SignIndexAt(e) != null)
+            ? copy ? DragDropEffects.Copy : move ? DragDropEffects.Move : DragDropEffects.None
             : DragDropEffects.None;
         e.Handled = true;
-        if (e.Effects != DragDropEffects.None && !(cover || overlay))
+        if (e.Effects != DragDropEffects.None && !(cover || veil))
         {
             ShowIndicator(InsertIndex(e));
         }
@@ -581,7 +578,7 @@ public partial class PostPanel : UserControl
         }
 
         var signs = CurrentSigns;
-        if (e.Data.GetData("Meltavo.VzPlan.SignRef") as string == "special:cover")
+        if (e.Data.GetData("Meltavo.VzPlan.SignRef") as string == PostSign.CoverRef)
         {
             int? hit = SignIndexAt(e);
             // Tape toggles, so dropping it on a taped sign removes the tape. Comments are skipped.
@@ -591,7 +588,7 @@ public partial class PostPanel : UserControl
                 Changed();
             }
         }
-        else if (e.Data.GetData("Meltavo.VzPlan.SignRef") as string == "special:veil")
+        else if (e.Data.GetData("Meltavo.VzPlan.SignRef") as string == PostSign.VeilRef)
         {
             int? hit = SignIndexAt(e);
             if (hit.HasValue)

@@ -69,11 +69,11 @@ public sealed class SignLibrary
     /// Render cache shared by Image, SvgImage, RasterImage and Veiled. A null value is stored too,
     /// so a missing file or failed render is not retried until its key is removed.
     /// </summary>
-    private readonly Dictionary<string, System.Windows.Media.ImageSource?> _images = new();
+    private readonly Dictionary<string, ImageSource?> _images = new();
     /// <summary>
     /// Replaced as a whole by ReloadCustom; ToDictionary throws on two signs with the same Id.
     /// </summary>
-    private Dictionary<System.Guid, CustomSign> _custom = new();
+    private Dictionary<Guid, CustomSign> _custom = new();
     /// <summary>
     /// Keyed by design number; replaced as a whole by ReloadDesigns, and a duplicate number makes
     /// ToDictionary throw.
@@ -96,7 +96,7 @@ public sealed class SignLibrary
     /// <summary>Referenzen aller Sondergrafiken: Kommentar, Abdeckband, Schleier und
     /// die Sondertafeln.</summary>
     public static IReadOnlyList<string> SpecialRefs { get; } =
-        new List<string> { "special:comment", "special:cover", "special:veil" }
+        new List<string> { PostSign.CommentRef, PostSign.CoverRef, PostSign.VeilRef }
             .Concat(SpecialGraphics.All.Select(g => g.SignRef)).ToList();
 
     public SignCatalog Catalog { get; }
@@ -119,7 +119,7 @@ public sealed class SignLibrary
     /// reference gives null, so callers fall through to the catalog.
     /// </summary>
     private static string? ParseDesignRef(string signRef) =>
-        signRef.StartsWith(DesignRefPrefix, System.StringComparison.Ordinal)
+        signRef.StartsWith(DesignRefPrefix, StringComparison.Ordinal)
             ? signRef[DesignRefPrefix.Length..] : null;
 
     public void ReloadDesigns()
@@ -127,8 +127,8 @@ public sealed class SignLibrary
         // Only cache entries of designs are dropped below, plain ("design:") and veiled
         // ("veiled:design:"), because just the designs changed.
         _designs = Designs.Lade().ToDictionary(d => d.Nr);
-        foreach (var key in _images.Keys.Where(k => k.StartsWith(DesignRefPrefix, System.StringComparison.Ordinal)
-            || k.StartsWith(VeiledPrefix + DesignRefPrefix, System.StringComparison.Ordinal)).ToList())
+        foreach (var key in _images.Keys.Where(k => k.StartsWith(DesignRefPrefix, StringComparison.Ordinal)
+            || k.StartsWith(VeiledPrefix + DesignRefPrefix, StringComparison.Ordinal)).ToList())
             _images.Remove(key);
         // The same event as for custom signs, so listeners refresh once for either kind of change.
         CustomSignsChanged?.Invoke();
@@ -141,7 +141,7 @@ public sealed class SignLibrary
     public string? DesignSvg(string nr) => _designs.ContainsKey(nr) ? Designs.LadeSvg(nr) : null;
 
     /// <summary>Event when the set of signs has changed (reload from disk).</summary>
-    public event System.Action? CustomSignsChanged;
+    public event Action? CustomSignsChanged;
 
     /// <summary>
     /// The order matters. "special:comment" is answered before the special boards are searched.
@@ -151,14 +151,14 @@ public sealed class SignLibrary
     /// </summary>
     public SignInfo? Resolve(string signRef)
     {
-        if (signRef == "special:comment")
+        if (signRef == PostSign.CommentRef)
             return new SignInfo(signRef, "Kommentar", "Kommentar als Sprechblase", CommentBubble.AspectRatio("Kommentar"), false);
         var special = SpecialGraphics.Find(signRef);
         if (special is not null)
             return new SignInfo(signRef, special.Code, special.Title, special.Aspect, false);
-        if (signRef == "special:cover")
+        if (signRef == PostSign.CoverRef)
             return new SignInfo(signRef, "Abdeckband", "Abdeckband – auf ein Schild am Pfosten ziehen, um es zu streichen", 1, false);
-        if (signRef == "special:veil")
+        if (signRef == PostSign.VeilRef)
             return new SignInfo(signRef, "Bestand", "Schleier (Bestand) – auf ein Schild am Pfosten ziehen: vorhandenes Schild blass darstellen", 1, false);
         var custom = CustomSign.ParseRef(signRef);
         if (custom is not null)
@@ -188,11 +188,11 @@ public sealed class SignLibrary
 
     /// <summary>Image URL (https scheme) that the browser map uses.</summary>
     public string? MapUrl(PostSign sign) => sign.IsComment
-        ? "data:image/svg+xml;charset=utf-8," + System.Uri.EscapeDataString(CommentBubble.ToSvg(sign.Text))
+        ? "data:image/svg+xml;charset=utf-8," + Uri.EscapeDataString(CommentBubble.ToSvg(sign.Text))
         : MapUrl(sign.SignRef);
 
     /// <summary>WPF image source for a post marker.</summary>
-    public System.Windows.Media.ImageSource? Image(PostSign sign) => sign.IsComment
+    public ImageSource? Image(PostSign sign) => sign.IsComment
         ? SvgImage("comment:" + sign.Text, CommentBubble.ToSvg(sign.Text))
         : Image(sign.SignRef);
 
@@ -201,16 +201,16 @@ public sealed class SignLibrary
     /// EndInit, so the file is not held open afterwards, and Freeze makes the bitmap usable from
     /// any thread.
     /// </summary>
-    private System.Windows.Media.ImageSource? RasterImage(string key, string file)
+    private ImageSource? RasterImage(string key, string file)
     {
         if (_images.TryGetValue(key, out var cached)) return cached;
-        System.Windows.Media.ImageSource? image = null;
-        if (System.IO.File.Exists(file))
+        ImageSource? image = null;
+        if (File.Exists(file))
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.UriSource = new System.Uri(file);
+            bitmap.UriSource = new Uri(file);
             bitmap.EndInit();
             bitmap.Freeze();
             image = bitmap;
@@ -221,7 +221,7 @@ public sealed class SignLibrary
 
     /// <summary>Pale, greyed and partly transparent copy of an image, as used for an
     /// existing sign under a veil; cached per key.</summary>
-    public System.Windows.Media.ImageSource? Veiled(System.Windows.Media.ImageSource? source, string key)
+    public ImageSource? Veiled(ImageSource? source, string key)
     {
         // Keys get a "veiled:" prefix so the pale copy and the normal image of one sign can both
         // sit in the shared cache.
@@ -230,13 +230,13 @@ public sealed class SignLibrary
         if (_images.TryGetValue(key, out var cached)) return cached;
         // Width is fixed at 240 px and height follows the source ratio: a 100×50 source gives
         // 240×120, and a very flat source still gets at least 1 px.
-        int w = 240, h = System.Math.Max(1, (int)System.Math.Round(w * source.Height / source.Width));
+        int w = 240, h = Math.Max(1, (int)Math.Round(w * source.Height / source.Width));
         var visual = new DrawingVisual();
         using (var context = visual.RenderOpen())
             context.DrawImage(source, new System.Windows.Rect(0, 0, w, h));
         // Pbgra32 holds premultiplied colour in B, G, R, A order, which is how the loop below
         // reads each pixel.
-        var bitmap = new RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);
         var px = new byte[w * h * 4];
         bitmap.CopyPixels(px, w * 4, 0);
@@ -247,13 +247,13 @@ public sealed class SignLibrary
             // Mixes 26 % luminance with 62 % alpha, clamps to alpha so the premultiplied value
             // stays valid, then scales to 70 %. Opaque white: 66.3 + 158.1 = 224.4, times 0.7
             // gives 157 grey with alpha 178. Opaque black gives 111. Transparent pixels stay 0.
-            double value = System.Math.Clamp(0.26 * (0.2126 * r + 0.7152 * g + 0.0722 * b)
+            double value = Math.Clamp(0.26 * (0.2126 * r + 0.7152 * g + 0.0722 * b)
                 + 0.62 * a, 0, a) * 0.7;
-            px[i] = px[i + 1] = px[i + 2] = (byte)System.Math.Round(value);
-            px[i + 3] = (byte)System.Math.Round(a * 0.70);
+            px[i] = px[i + 1] = px[i + 2] = (byte)Math.Round(value);
+            px[i + 3] = (byte)Math.Round(a * 0.70);
         }
-        var result = System.Windows.Media.Imaging.BitmapSource.Create(w, h, 96, 96,
-            System.Windows.Media.PixelFormats.Pbgra32, null, px, w * 4);
+        var result = BitmapSource.Create(w, h, 96, 96,
+            PixelFormats.Pbgra32, null, px, w * 4);
         result.Freeze();
         _images[key] = result;
         return result;
@@ -263,12 +263,12 @@ public sealed class SignLibrary
     /// The key is caller-chosen, and any cached entry wins, so a new SVG passed under an old key is
     /// never rendered. IO, invalid-operation and XML errors cache null.
     /// </summary>
-    public System.Windows.Media.ImageSource? SvgImage(string key, string svg)
+    public ImageSource? SvgImage(string key, string svg)
     {
         if (_images.TryGetValue(key, out var cached)) return cached;
-        System.Windows.Media.ImageSource? image = null;
-        try { image = Render(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(svg))); }
-        catch (System.Exception ex) when (ex is IOException or System.InvalidOperationException or XmlException)
+        ImageSource? image = null;
+        try { image = Render(new MemoryStream(Encoding.UTF8.GetBytes(svg))); }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or XmlException)
         {
             image = null;
         }
@@ -321,7 +321,7 @@ public sealed class SignLibrary
         if (special is not null)
             return special.ImageFile is { } bild
                 ? CatalogBaseUrl + bild
-                : "data:image/svg+xml;charset=utf-8," + System.Uri.EscapeDataString(special.Svg);
+                : "data:image/svg+xml;charset=utf-8," + Uri.EscapeDataString(special.Svg);
         if (CustomSign.ParseRef(signRef) is { } custom)
         {
             if (!_custom.TryGetValue(custom, out var sign)) return null;
@@ -341,33 +341,33 @@ public sealed class SignLibrary
         return builtin is null ? null : CatalogBaseUrl + builtin.SvgFile;
     }
 
-    public string? CustomSvg(System.Guid id) => _custom.TryGetValue(id, out var s) ? s.ToSvg() : null;
+    public string? CustomSvg(Guid id) => _custom.TryGetValue(id, out var s) ? s.ToSvg() : null;
 
     /// <summary>WPF image source for the list and details.</summary>
-    public System.Windows.Media.ImageSource? Image(string signRef)
+    public ImageSource? Image(string signRef)
     {
         // The three fixed tiles are checked first and cached by SvgImage under their own
         // reference.
-        if (signRef == "special:comment")
+        if (signRef == PostSign.CommentRef)
             return SvgImage(signRef, CommentTileSvg);
-        if (signRef == "special:cover")
+        if (signRef == PostSign.CoverRef)
             return SvgImage(signRef, CoverTileSvg);
-        if (signRef == "special:veil")
+        if (signRef == PostSign.VeilRef)
             return SvgImage(signRef, VeilTileSvg);
         var special = SpecialGraphics.Find(signRef);
         if (special is not null)
             return special.ImageFile is { } file
-                ? RasterImage(signRef, System.IO.Path.Combine(Catalog.Directory, file))
+                ? RasterImage(signRef, Path.Combine(Catalog.Directory, file))
                 : SvgImage(signRef, special.Svg);
         // Special boards are cached inside RasterImage and SvgImage; the shared lookup here covers
         // custom, design and catalog images.
         if (_images.TryGetValue(signRef, out var cached)) return cached;
-        System.Windows.Media.ImageSource? image = null;
+        ImageSource? image = null;
         try
         {
             if (FindCustom(signRef) is { } custom)
             {
-                image = Render(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(custom.ToSvg())));
+                image = Render(new MemoryStream(Encoding.UTF8.GetBytes(custom.ToSvg())));
             }
             else
             {
@@ -375,12 +375,12 @@ public sealed class SignLibrary
                 // A design reference whose number is not loaded falls through to the catalog
                 // lookup in the next branch.
                 if (design is not null && DesignSvg(design) is { } svg)
-                    image = Render(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(svg)));
-                else if (Catalog.Find(signRef) is { } builtin && System.IO.File.Exists(Catalog.SvgPath(builtin)))
-                    image = Render(System.IO.File.OpenRead(Catalog.SvgPath(builtin)));
+                    image = Render(new MemoryStream(Encoding.UTF8.GetBytes(svg)));
+                else if (Catalog.Find(signRef) is { } builtin && File.Exists(Catalog.SvgPath(builtin)))
+                    image = Render(File.OpenRead(Catalog.SvgPath(builtin)));
             }
         }
-        catch (System.Exception ex) when (ex is IOException or System.InvalidOperationException or XmlException)
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or XmlException)
         {
             image = null;
         }
@@ -394,7 +394,7 @@ public sealed class SignLibrary
     /// signs. A reader result of null gives null, and the frozen DrawingImage can be shared across
     /// threads.
     /// </summary>
-    private static System.Windows.Media.ImageSource? Render(Stream svg)
+    private static ImageSource? Render(Stream svg)
     {
         using (svg)
         {

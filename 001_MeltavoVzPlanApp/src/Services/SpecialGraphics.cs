@@ -165,27 +165,27 @@ public static class SpecialGraphics
     /// </summary>
     public static IReadOnlyList<SpecialGraphic> All { get; } =
     [
-        new("special:flasher", "Blitzlicht",
+        new(PostSign.FlasherRef, "Blitzlicht",
             "Blitzlicht – auffällige Warnleuchte an besonders gefährlichen Stellen",
             FlasherSvg(), 21d / 32d, 0.47),
-        new("special:barrier-yellow3", "3× gelb",
+        new(PostSign.BarrierYellowRef, "3× gelb",
             "Schrankenzaun (Schranke) mit 3 gelben Warnleuchten",
             BarrierSvg(3, "#ffb300", "#c27a00", "#ffe08a"), BarrierAspect, BarrierWidthFactor),
-        new("special:barrier-red5", "5× rot",
+        new(PostSign.BarrierRedRef, "5× rot",
             "Schrankenzaun (Schranke) mit 5 roten Warnleuchten",
             BarrierSvg(5, "#e0141b", "#8f0a0e", "#ff8a8a"), BarrierAspect, BarrierWidthFactor),
 
         // EVZ heavy equipment (top-down PNGs)
-        new("special:container", "Container",
+        new(PostSign.ContainerRef, "Container",
             "Container (Mulde) – Draufsicht", null, 2.456140350877193, 2.2, "special/container.png",
             Vehicle: true),
-        new("special:tower-crane", "Baukran",
+        new(PostSign.TowerCraneRef, "Baukran",
             "Baukran – Draufsicht", null,
             2.3728813559322033, 3, "special/baukran.png", Vehicle: true),
-        new("special:mobile-crane", "Autokran",
+        new(PostSign.MobileCraneRef, "Autokran",
             "Autokran mit Abstützung – Draufsicht", null,
             600d / 306.0, 2.5, "special/autokran.png", Vehicle: true),
-        new("special:truck", "Sattelzug",
+        new(PostSign.TruckRef, "Sattelzug",
             "Sattelzug – Draufsicht", null,
             4.487179487179487, 3.5, "special/sattelzug.png", Vehicle: true)
     ];
