@@ -81,13 +81,12 @@ public static class CommentBubble
     {
         var lines = Wrap(text);
         double bodyHeight = BodyHeight(lines.Count);
-        double height = bodyHeight;
         // Half of the 900 width; with text-anchor middle every line is centred horizontally.
         double cx = 450;
         const double inset = 5;
         const double radius = 36;
         var svg = new StringBuilder();
-        svg.Append(CultureInfo.InvariantCulture, $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{Width}\" height=\"{height}\" viewBox=\"0 0 {Width} {height}\">");
+        svg.Append(CultureInfo.InvariantCulture, $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{Width}\" height=\"{bodyHeight}\" viewBox=\"0 0 {Width} {bodyHeight}\">");
         // Rounded rectangle inset 5 units from each edge, with quadratic curves of radius 36 at
         // the corners instead of a rect element.
         svg.Append(CultureInfo.InvariantCulture, $"<path d=\"M{inset + radius},{inset} H{Width - inset - radius} Q{Width - inset},{inset} {Width - inset},{inset + radius} V{bodyHeight - radius - inset} Q{Width - inset},{bodyHeight - inset} {Width - inset - radius},{bodyHeight - inset} H{inset + radius} Q{inset},{bodyHeight - inset} {inset},{bodyHeight - radius - inset} V{inset + radius} Q{inset},{inset} {inset + radius},{inset} Z\" fill=\"#fff7cc\" stroke=\"#4a4a4a\" stroke-width=\"8\" stroke-linejoin=\"round\"/>");

@@ -548,38 +548,38 @@ public sealed class RoadNetwork
         var startLength = SegmentLength(start.Segment);
         var hits = new List<RoadHit>();
 
-        void Add(int segment, Vec point)
+        void Add(int hitSegment, Vec point)
         {
             // Drops a point within 1 m of one already kept. It checks every earlier hit, so the
             // cost grows with the square of the hit count.
             if (hits.Any(r => (Projection.ToLocal(r.Point) - point).Length < 1)) return;
             hits.Add(new RoadHit(
-                _roads[_segRoad[segment]],
+                _roads[_segRoad[hitSegment]],
                 Projection.ToGeo(point),
                 distance,
-                SegmentBearing(segment)));
+                SegmentBearing(hitSegment)));
         }
 
         // Every segment is scanned, not only those near the start, because the hits can lie
         // anywhere within the road distance.
-        for (var _seg = 0; _seg < _segFrom.Length; _seg++)
+        for (var segment = 0; segment < _segFrom.Length; segment++)
         {
-            if (!_roads[_segRoad[_seg]].IsDriveable) continue;
-            var length = SegmentLength(_seg);
+            if (!_roads[_segRoad[segment]].IsDriveable) continue;
+            var length = SegmentLength(segment);
             List<double> parameters = [];
             // The point reached through the from-end: with that end at 80 m, a 50 m segment and
             // distance 100 m, t = 20/50 = 0.4.
-            if (fromDistance[_segFrom[_seg]] <= distance
-                    && distance < fromDistance[_segFrom[_seg]] + length)
-                parameters.Add((distance - fromDistance[_segFrom[_seg]]) / length);
+            if (fromDistance[_segFrom[segment]] <= distance
+                    && distance < fromDistance[_segFrom[segment]] + length)
+                parameters.Add((distance - fromDistance[_segFrom[segment]]) / length);
             // The same through the to-end, measured backwards: with that end at 90 m, t = 1 −
             // 10/50 = 0.8.
-            if (fromDistance[_segTo[_seg]] <= distance
-                    && distance < fromDistance[_segTo[_seg]] + length)
-                parameters.Add(1 - (distance - fromDistance[_segTo[_seg]]) / length);
+            if (fromDistance[_segTo[segment]] <= distance
+                    && distance < fromDistance[_segTo[segment]] + length)
+                parameters.Add(1 - (distance - fromDistance[_segTo[segment]]) / length);
             // On the start segment the target can lie inside it, reached without passing a node,
             // so both directions from start.T are tried.
-            if (_seg == start.Segment)
+            if (segment == start.Segment)
             {
                 parameters.Add(start.T + distance / length);
                 parameters.Add(start.T - distance / length);
@@ -589,16 +589,16 @@ public sealed class RoadNetwork
                 // The shortest way to the candidate, over either end. A point found from the
                 // longer side is then dropped by the 0.5 m check below.
                 var measured = Math.Min(
-                    fromDistance[_segFrom[_seg]] + t * length,
-                    fromDistance[_segTo[_seg]] + (1 - t) * length);
+                    fromDistance[_segFrom[segment]] + t * length,
+                    fromDistance[_segTo[segment]] + (1 - t) * length);
                 // On the start segment the direct run from the snapped point is also a route.
                 // startLength equals length here.
-                if (_seg == start.Segment) measured = Math.Min(measured,
+                if (segment == start.Segment) measured = Math.Min(measured,
                     Math.Abs(t - start.T) * startLength);
                 // Keep only points whose shortest road distance is the requested one.
                 if (Math.Abs(measured - distance) > 0.5) continue;
-                var from0 = _nodes[_segFrom[_seg]];
-                Add(_seg, from0 + (_nodes[_segTo[_seg]] - from0) * t);
+                var segmentStart = _nodes[_segFrom[segment]];
+                Add(segment, segmentStart + (_nodes[_segTo[segment]] - segmentStart) * t);
             }
         }
         return hits;
@@ -685,8 +685,8 @@ public sealed class RoadNetwork
         foreach (var hit in FindNearbyRoads(point, radiusM + 8 + sideOffsetM)
             .Where(h => h.Road.IsDriveable))
         {
-            var rotation = PostPlacement.AlignToRoad(point, 0, hit, sideOffsetM, Projection);
-            var distance = Projection.Distance(rotation.Position, point);
+            var placement = PostPlacement.AlignToRoad(point, 0, hit, sideOffsetM, Projection);
+            var distance = Projection.Distance(placement.Position, point);
             if (distance > radiusM) continue;
             // Service roads and tracks count 3 m farther: a track hit at 5 m scores 8 and loses to
             // a street at 7 m.
@@ -695,7 +695,7 @@ public sealed class RoadNetwork
             // order.
             if (score >= bestScore) continue;
             bestScore = score;
-            best = new SnapResult(rotation.Position, SnapKind.Edge, hit.Road.WayId, rotation.RotationDeg, hit.Road.DisplayName);
+            best = new SnapResult(placement.Position, SnapKind.Edge, hit.Road.WayId, placement.RotationDeg, hit.Road.DisplayName);
         }
         return best;
     }

@@ -54,10 +54,7 @@ public sealed class PostSign
     /// <summary>The sign already stands on site.</summary>
     public bool Existing { get; set; }
 
-    /// <summary>
-    /// Not saved. The check compares ordinally against literal text equal to CommentRef, so the two
-    /// must stay identical.
-    /// </summary>
+    /// <summary>Not saved.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public bool IsComment => SignRef == "special:comment";
+    public bool IsComment => SignRef == CommentRef;
 }
