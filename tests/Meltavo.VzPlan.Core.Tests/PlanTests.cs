@@ -110,7 +110,7 @@ public class PlanTests
     [Fact]
     public void ShippedCatalogListsSignsInTheirCategoriesWithTheirSvgFiles()
     {
-        var catalog = SignCatalog.Load(Path.Combine(AppContext.BaseDirectory, "../../../../../001_MeltavoVzPlanApp/catalog"));
+        var catalog = SignCatalog.Load(Path.Combine(AppContext.BaseDirectory, "../../../../../Meltavo.VzPlan.App/catalog"));
 
         Assert.Equal(6, catalog.Signs.Count);
         foreach (var sign in catalog.Signs)
