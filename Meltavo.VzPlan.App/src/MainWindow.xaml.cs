@@ -203,7 +203,7 @@ public partial class MainWindow : Window, IMapPackageHost
             Key.Y => "y",
             Key.C => "c",
             Key.V => "v",
-            _ => (string?)null,
+            _ => null,
         };
         // Unmapped Ctrl combinations are left unhandled for other controls.
         if (key is null) return;
