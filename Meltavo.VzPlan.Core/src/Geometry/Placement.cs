@@ -18,7 +18,7 @@ public readonly record struct Placement(GeoPoint Position, double RotationDeg);
 /// Where a placed object belongs: along a road at a configurable lateral distance,
 /// pointing along the road. Pure maths over two positions and the road geometry – no
 /// geocoding, no throttling, no external calls; callers provide the road hit
-/// (<see cref="RoadGeometry"/>) themselves.
+/// (<see cref="RoadHit"/>) themselves.
 /// </summary>
 public static class PostPlacement
 {

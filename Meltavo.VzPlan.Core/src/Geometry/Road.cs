@@ -4,8 +4,7 @@ namespace Meltavo.VzPlan.Core.Geometry;
 
 /// <summary>
 /// A drivable way from OpenStreetMap's Overpass data – the geometry a traffic plan's cars
-/// and signs must sit on. Not to be confused with an area's named roads in the data editor
-/// (<see cref="GeoArea.Roads"/>): those are registry data for texts, these are the terrain.
+/// and signs must sit on.
 /// </summary>
 public sealed record Road(
     long WayId,
